@@ -52,8 +52,8 @@ namespace WestCoastCallouts.Callouts
         private LHandle pursuit;
 
         /// <summary>
-        /// Once set, MainLogic skips all scene checks, including the debug end key. Only End (from
-        /// another fiber) or the cleanup branch runs until the loop stops.
+        /// Once set, MainLogic skips all scene checks except the debug end key, which the help text
+        /// asks the player to press. Only End or the cleanup branch runs until the loop stops.
         /// </summary>
         private bool awaitingPostPursuitCleanup;
         private bool postPursuitTasksCleared;
@@ -520,10 +520,9 @@ namespace WestCoastCallouts.Callouts
                         SceneFeedback("~y~Suspects secured.", "~b~Press~s~ End when you are ready to finish.");
                     }
 
-                    // This polls slowly and never re-enters the scene logic below, so ending from
-                    // this point relies on End being called from elsewhere.
+                    // This polls slowly and never re-enters the scene logic below; only the debug
+                    // end check just below still runs, so the player can end the callout here.
                     GameFiber.Wait(250);
-                    continue;
                 }
 
                 // Debug manual end key (keyboard key OR controller button)
@@ -538,6 +537,9 @@ namespace WestCoastCallouts.Callouts
                         break;
                     }
                 }
+
+                if (awaitingPostPursuitCleanup)
+                    continue;
 
                 // failed may be set by a delayed fiber (see SetFailure). seller is nulled only in
                 // End, so this mainly catches an End triggered from another fiber.

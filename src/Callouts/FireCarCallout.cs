@@ -2,7 +2,7 @@ using LSPD_First_Response.Mod.API;
 using LSPD_First_Response.Mod.Callouts;
 using System;
 using System.Drawing;
-using WestCoastCallouts.Core;
+using WestCoastCallouts;
 using Rage;
 using LSPD_First_Response.Engine.Scripting.Entities;
 

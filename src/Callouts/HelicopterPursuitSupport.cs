@@ -47,10 +47,10 @@ namespace WestCoastCallouts.Callouts
 
         public override bool OnBeforeCalloutDisplayed()
         {
-            // Gate: must pass the helicopter verification roll.
-            if (!PluginConfig.HelicopterVehicleVerificationEnabled) return false;
+            // Gate: must pass this callout's own enable switch and chance roll.
+            if (!PluginConfig.HelicopterPursuitSupportEnabled) return false;
             // Returning false here means the callout is never offered to the player.
-            if (!PluginConfig.RollChance(PluginConfig.HelicopterVehicleVerificationChance)) return false;
+            if (!PluginConfig.RollChance(PluginConfig.HelicopterPursuitSupportChance)) return false;
 
             player = Game.LocalPlayer.Character;
             ShowCalloutAreaBlipBeforeAccepting(suspectSpawn, 200f);
@@ -93,9 +93,9 @@ namespace WestCoastCallouts.Callouts
                 if (suspectSpawned && (!suspectDriver.Exists() || suspectDriver.IsDead))
                 {
                     // The suspect dying or disappearing during the pursuit is treated as a
-                    // ground-unit arrest. In any other state, such as Arresting, it just ends the
-                    // callout.
-                    if (state == PursuitState.InPursuit) Success(true);
+                    // ground-unit arrest, and the loop goes on to the return-to-base step. In any
+                    // other state, such as Arresting, it just ends the callout.
+                    if (state == PursuitState.InPursuit) { Success(true); suspectSpawned = false; continue; }
                     else End();
                     return;
                 }

@@ -176,7 +176,7 @@ namespace WestCoastCallouts.Callouts
                 "~w~W/A/S/D~s~ move camera\n" +
                 "~w~R/F~s~ up/down\n" +
                 "~w~Mouse Wheel~s~ zoom\n" +
-                "~w~E~s~ verify vehicle\n" +
+                "~w~" + PluginConfig.SearchKey + "~s~ verify vehicle\n" +
                 "~w~CapsLock~s~ exit camera");
         }
 
@@ -590,8 +590,8 @@ namespace WestCoastCallouts.Callouts
                 cameraHelpShown = true;
 
                 Game.DisplayNotification(
-                    "~y~Press E to activate camera.\n" +
-                    "Keyboard: ~w~E\n" +
+                    $"~y~Press {PluginConfig.SearchKey} to activate camera.\n" +
+                    $"Keyboard: ~w~{PluginConfig.SearchKey}\n" +
                     $"Controller: ~w~{PluginConfig.SearchController}");
 
                 Log("Player entered search zone. Waiting for E.");
@@ -601,7 +601,7 @@ namespace WestCoastCallouts.Callouts
             // same frame, so one press can also reach the verification check in HandleCamera
             // shortly after.
             bool pressed =
-                Game.IsKeyDownRightNow(System.Windows.Forms.Keys.E) ||
+                Game.IsKeyDownRightNow(PluginConfig.SearchKey) ||
                 (PluginConfig.EnableControllerBindings &&
                  Game.IsControlPressed(0, PluginConfig.SearchController));
 
@@ -763,7 +763,7 @@ namespace WestCoastCallouts.Callouts
                 return;
 
             bool verifyPressed =
-                Game.IsKeyDownRightNow(System.Windows.Forms.Keys.E) ||
+                Game.IsKeyDownRightNow(PluginConfig.SearchKey) ||
                 (PluginConfig.EnableControllerBindings &&
                  Game.IsControlPressed(0, PluginConfig.SearchController));
 

@@ -366,8 +366,11 @@ namespace WestCoastCallouts.Callouts
                     return;
                 }
 
-                // This prompt is shown again on every frame while the stopped truck stays still.
+                // After arrival and until the search, this prompt is shown again on every frame
+                // while the stopped truck stays still.
                 if (
+                    playerArrived &&
+                    !searchedTruck &&
                     truckStopped &&
                     suspectTruck.Speed < 0.5f
                 )

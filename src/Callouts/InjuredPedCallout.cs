@@ -753,15 +753,17 @@ namespace WestCoastCallouts.Callouts
                 if (IsValid(doctor2))
                     doctor2.Delete();
 
-                // Transported or recovered patients are left in the world.
+                // Transported or recovered patients are left in the world, released to the game.
                 if (!patientTransported && !patientRecovered)
                 {
                     if (IsValid(injuredPed))
                         injuredPed.Delete();
                 }
+                else if (IsValid(injuredPed))
+                    injuredPed.Dismiss();
 
-                // The driver stays with a transporting ambulance.
-                if (!patientTransported && IsValid(ambulanceDriver))
+                // Dismissed, not deleted, so the driver stays with a transporting ambulance.
+                if (IsValid(ambulanceDriver))
                 {
                     LogMedical("Dismissing ambulance driver.");
                     ambulanceDriver.Dismiss();
@@ -772,8 +774,8 @@ namespace WestCoastCallouts.Callouts
                     ambulance.IsPositionFrozen = false;
                     ambulance.IsSirenOn = false;
 
-                    // A transporting ambulance is left untouched so it can finish its drive; the
-                    // 12 s cleanup delay in SendAmbulanceAway gives it time to leave first.
+                    // A transporting ambulance is dismissed, not deleted, so it can finish its drive
+                    // before the game removes it.
                     if (!patientTransported)
                     {
                         if (deleteAmbulance)
@@ -790,6 +792,7 @@ namespace WestCoastCallouts.Callouts
                     else
                     {
                         LogMedical("Patient transported: leaving ambulance active so it can drive away.");
+                        ambulance.Dismiss();
                     }
                 }
             }

@@ -105,10 +105,9 @@ namespace WestCoastCallouts.Callouts
                 Game.DisplayNotification("~b~Dispatch:~s~ Interpol red notice target confirmed. Approach with caution.");
 
                 SpawnScene();
-                StartCombatWatchdog();
-                // calloutRunning is set after the watchdog fiber starts; the watchdog sleeps 2
-                // seconds before its first loop check, so it sees the flag as true.
+                // Set before the watchdog fiber starts, so its first loop check sees it true.
                 calloutRunning = true;
+                StartCombatWatchdog();
 
                 GameFiber.StartNew(MainLogic);
                 return base.OnCalloutAccepted();

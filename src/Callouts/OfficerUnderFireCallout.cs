@@ -247,7 +247,7 @@ namespace WestCoastCallouts.Callouts
                     return;
                 }
 
-                if (suspect != null && suspect.Exists() && !suspect.IsDead)
+                if (!pursuitStarted && suspect != null && suspect.Exists() && !suspect.IsDead)
                 {
                     // Re-issued every tick while in range, so the suspect keeps shooting at the
                     // nearest threat until StartPursuit clears its tasks.

@@ -150,9 +150,9 @@ namespace WestCoastCallouts.Callouts
                 {
                     if (!Functions.IsPursuitStillRunning(pursuit))
                     {
-                        // Runs once when the pursuit finishes, whether by arrest or escape; the
-                        // suspect is held still and kept persistent.
-                        if (!suspectArrested && suspectDriver != null && suspectDriver.Exists())
+                        // Runs once when the pursuit finishes by arrest; the suspect is held still
+                        // and kept persistent. After an escape End dismisses driver and car.
+                        if (!suspectArrested && suspectDriver != null && suspectDriver.Exists() && Functions.IsPedArrested(suspectDriver))
                         {
                             suspectArrested = true;
 
@@ -218,8 +218,8 @@ namespace WestCoastCallouts.Callouts
             if (blip != null && blip.Exists())
                 blip.Delete();
 
-            // Only a suspect that never reached the end of a pursuit is dismissed; otherwise the
-            // suspect and car are kept in the world.
+            // Only an arrested suspect and his car are kept in the world; otherwise both are
+            // dismissed.
             if (!suspectArrested)
             {
                 if (suspectDriver != null && suspectDriver.Exists())

@@ -115,6 +115,7 @@ namespace WestCoastCallouts.Callouts
         private bool _cleanupDone;
         private bool _driver1Resolved;
         private bool _driver2Resolved;
+        private bool _hostileToPolice;
         /// <summary>
         /// This decides which driver's spawn the yellow route blip points at. When that driver is
         /// resolved, the route is removed.
@@ -318,9 +319,9 @@ namespace WestCoastCallouts.Callouts
                     break;
                 }
 
-                // The callout ends as soon as any of the four entities is missing.
-                // HandleDriverRemovals sets a resolved driver and its vehicle to null, so on the
-                // next frame this check fails and the whole callout ends.
+                // HandleDriverRemovals sets a resolved driver and its vehicle to null first, so the
+                // callout ends here only when an entity of an unresolved driver is missing.
+                HandleDriverRemovals();
                 if (!AreEntitiesValid())
                 {
                     CleanupAll();
@@ -328,7 +329,6 @@ namespace WestCoastCallouts.Callouts
                 }
 
                 UpdateBlipsAndRoute();
-                HandleDriverRemovals();
                 UpdateHelpText();
 
                 // Both vehicles are tested within 40 m in 2D, so height differences such as
@@ -371,13 +371,16 @@ namespace WestCoastCallouts.Callouts
                 }
 
                 // This is the only normal exit that depends on both drivers, and it runs after the
-                // state handlers in the same frame.
-                if (_driver1Resolved && _driver2Resolved)
+                // state handlers in the same frame. Once the fight is over, the Arresting stage
+                // ends the callout instead.
+                if (_driver1Resolved && _driver2Resolved && _state != RoadRageState.Arresting)
                 {
                     CleanupAll();
                     break;
                 }
             }
+
+            End();
         }
 
         private void SpawnEntities()
@@ -628,8 +631,9 @@ namespace WestCoastCallouts.Callouts
             }
 
             // Each driver fights the other while both are able to. If one is down, the other
-            // attacks the nearest hated target within 75 m. Tasks are issued again every frame.
-            if (_driver1 != null && _driver1.Exists() && !_driver1.IsDead && !_driver1.IsCuffed)
+            // attacks the nearest hated target within 75 m. Tasks are issued again every frame,
+            // except when the drivers have turned on police.
+            if (!_hostileToPolice && _driver1 != null && _driver1.Exists() && !_driver1.IsDead && !_driver1.IsCuffed)
             {
                 if (_driver2 != null && _driver2.Exists() && !_driver2.IsDead && !_driver2.IsCuffed)
                     _driver1.Tasks.FightAgainst(_driver2);
@@ -637,7 +641,7 @@ namespace WestCoastCallouts.Callouts
                     _driver1.Tasks.FightAgainstClosestHatedTarget(75f);
             }
 
-            if (_driver2 != null && _driver2.Exists() && !_driver2.IsDead && !_driver2.IsCuffed)
+            if (!_hostileToPolice && _driver2 != null && _driver2.Exists() && !_driver2.IsDead && !_driver2.IsCuffed)
             {
                 if (_driver1 != null && _driver1.Exists() && !_driver1.IsDead && !_driver1.IsCuffed)
                     _driver2.Tasks.FightAgainst(_driver1);
@@ -713,6 +717,7 @@ namespace WestCoastCallouts.Callouts
             if (_driver2 != null && _driver2.Exists() && !_driver2.IsDead)
                 _driver2.Tasks.FightAgainstClosestHatedTarget(100f);
 
+            _hostileToPolice = true;
             _state = RoadRageState.FightStarted;
             _fightStartTick = Game.GameTime + 1000;
         }
@@ -924,7 +929,7 @@ namespace WestCoastCallouts.Callouts
             bool hasDriver1 = _driver1 != null && _driver1.Exists();
             bool hasDriver2 = _driver2 != null && _driver2.Exists();
 
-            return hasVehicle1 && hasVehicle2 && hasDriver1 && hasDriver2;
+            return (hasVehicle1 && hasDriver1 || _driver1Resolved) && (hasVehicle2 && hasDriver2 || _driver2Resolved);
         }
 
         private void GiveFightWeapons(WeaponHash? weapon)
@@ -1031,7 +1036,8 @@ namespace WestCoastCallouts.Callouts
 
         private bool JustPressedEnd()
         {
-            return JustPressed(PluginConfig.DebugEndKey, PluginConfig.DebugEndController, ref _endWasDown);
+            return PluginConfig.EnableDebugEndKey &&
+                   JustPressed(PluginConfig.DebugEndKey, PluginConfig.DebugEndController, ref _endWasDown);
         }
 
         /// <summary>

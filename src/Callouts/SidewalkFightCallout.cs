@@ -203,15 +203,15 @@ namespace WestCoastCallouts.Callouts
         }
 
         /// <summary>
-        /// Returns a heading in degrees within 0 to 360 from the X and Y offset. Atan2(x, y) is
-        /// used so that +Y gives 0; for example, an offset of (1, 1) gives 45.
+        /// Returns a heading in degrees within 0 to 360 from the X and Y offset. Atan2(-x, y) is
+        /// used so that +Y gives 0 and +X gives 270, the game's way; (1, 1) gives 315.
         /// </summary>
         private float GetHeadingToTarget(Vector3 from, Vector3 to)
         {
             float x = to.X - from.X;
             float y = to.Y - from.Y;
 
-            float heading = (float)(Math.Atan2(x, y) * 180.0 / Math.PI);
+            float heading = (float)(Math.Atan2(-x, y) * 180.0 / Math.PI);
 
             if (heading < 0f)
                 heading += 360f;

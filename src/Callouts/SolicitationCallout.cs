@@ -241,6 +241,8 @@ namespace WestCoastCallouts.Callouts
         private void SpawnClientVehicle()
         {
             Log("SpawnClientVehicle start");
+            // A car replaced here (after a refusal or a talk) is released, not left persistent.
+            CleanupClientVehicleOnly();
             // The car spawns 80 to 140 units away in a random direction, for example angle 0 and
             // distance 100 gives HookerPos.X + 100, so it has to drive in rather than appear
             // beside her.
@@ -265,6 +267,7 @@ namespace WestCoastCallouts.Callouts
             // Marked approaching right away, before the delayed drive order, so the loop's stuck
             // check and arrival check apply to this car from the start.
             carApproaching = true;
+            approachAttempt++;
             currentState = SceneState.CarApproaching;
             Log("SpawnClientVehicle done: " + clientVehicle.Model.Name + " / " + clientDriver.Model.Name);
 
@@ -405,11 +408,12 @@ namespace WestCoastCallouts.Callouts
                 // only once per callout and never both.
                 if (playerArrived && !talkDone && playerToHooker < 10f)
                 {
+                    int dialogueStartTick = Environment.TickCount;
                     if (Game.IsKeyDownRightNow(PluginConfig.TalkKey) || Game.IsControlPressed(0, PluginConfig.TalkController))
                     {
                         talkDone = true;
-                        // StartConversation and OrderAway wait on this fiber, so the loop,
-                        // including the loiter timer, pauses during the dialogue.
+                        // StartConversation and OrderAway wait on this fiber, so the loop pauses
+                        // during the dialogue; the loiter timer is moved on by that time below.
                         StartConversation();
                     }
                     else if (Game.IsKeyDownRightNow(PluginConfig.OrderAwayKey) || Game.IsControlPressed(0, PluginConfig.OrderAwayController))
@@ -417,6 +421,7 @@ namespace WestCoastCallouts.Callouts
                         talkDone = true;
                         OrderAway();
                     }
+                    if (failZoneEnteredAt >= 0) failZoneEnteredAt += Environment.TickCount - dialogueStartTick;
                 }
 
                 // HandleVehicleArrival returns unless the state is CarApproaching, so repeated

@@ -469,14 +469,13 @@ namespace WestCoastCallouts.Callouts
                     _fireOutSince = DateTime.UtcNow;
 
                 // The fire must stay out for 4 seconds in a row, which absorbs a single tick where
-                // the native reports zero fires. After that the fire is final even if victims
-                // remain, and the callout then only ends on death or the debug key.
+                // the native reports zero fires. While victims remain, this is checked again every
+                // tick, so the callout ends once the last one is rescued.
                 if ((DateTime.UtcNow - _fireOutSince).TotalSeconds >= 4)
                 {
-                    _fireStoppedForGood = true;
-
                     if (_rescuedCount >= _victimTargetCount)
                     {
+                        _fireStoppedForGood = true;
                         Game.DisplayNotification(
                             "~g~Scene Secure:~s~ Fire is out and all victims are safe.");
                         End();

@@ -276,11 +276,12 @@ namespace WestCoastCallouts.Callouts
                     return;
 
                 // If any spawned entity is lost, the callout cannot go on. It forces deletion and
-                // stops the loop.
+                // ends the callout.
                 if (IsInvalid())
                 {
                     _forceDeleteOnEnd = true;
                     Cleanup(true, false);
+                    End();
                     return;
                 }
 
@@ -553,6 +554,7 @@ namespace WestCoastCallouts.Callouts
                 _forceDeleteOnEnd = true;
                 Game.DisplayNotification("Suspicious Cargo Inspection ended by debug.");
                 Cleanup(true, false);
+                End();
                 return true;
             }
 

@@ -330,14 +330,6 @@ namespace WestCoastCallouts.Callouts
                     return;
                 }
 
-                // Once the route is busted, which a pursuit start also does, this loop only waits
-                // and polls the end key.
-                if (_routeBusted)
-                {
-                    GameFiber.Sleep(200);
-                    continue;
-                }
-
                 if (!_targetSpawned && _enteredCount >= _required)
                 {
                     // Blocks the loop for 3.5 s, including the end key check, so the exit doesn't
@@ -540,7 +532,7 @@ namespace WestCoastCallouts.Callouts
         /// </summary>
         private bool PlayerPressedPursuit()
         {
-            bool down = Game.IsKeyDown(PluginConfig.PursuitKey);
+            bool down = Game.IsKeyDownRightNow(PluginConfig.PursuitKey);
 
             if (!down && PluginConfig.EnableControllerBindings)
                 down = Game.IsControlPressed(0, PluginConfig.PursuitController);
@@ -755,7 +747,7 @@ namespace WestCoastCallouts.Callouts
         /// </summary>
         private bool PlayerPressedTalk()
         {
-            bool down = Game.IsKeyDown(PluginConfig.TalkKey) || Game.IsKeyDown(Keys.X);
+            bool down = Game.IsKeyDownRightNow(PluginConfig.TalkKey) || Game.IsKeyDownRightNow(Keys.X);
 
             if (!down && PluginConfig.EnableControllerBindings)
                 down = Game.IsControlPressed(0, PluginConfig.TalkController);
@@ -908,7 +900,7 @@ namespace WestCoastCallouts.Callouts
 
         private bool IsEndKeyPressed()
         {
-            return Game.IsKeyDown(PluginConfig.DebugEndKey) ||
+            return Game.IsKeyDownRightNow(PluginConfig.DebugEndKey) ||
                    Game.IsControlPressed(0, PluginConfig.DebugEndController);
         }
 

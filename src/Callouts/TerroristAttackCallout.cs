@@ -6,7 +6,7 @@ using LSPD_First_Response.Mod.API;
 using LSPD_First_Response.Mod.Callouts;
 using Rage;
 using WestCoastCallouts;
-using WestCoastCallouts.Core;
+using WestCoastCallouts;
 
 namespace WestCoastCallouts.Callouts
 {
@@ -58,11 +58,11 @@ namespace WestCoastCallouts.Callouts
         // Terrorist Attack uses its own configurable chance (separate from others)
         public override bool OnBeforeCalloutDisplayed()
         {
-            if (!WestCoastCallouts.Core.PluginConfig.TerroristAttackEnabled)
+            if (!WestCoastCallouts.PluginConfig.TerroristAttackEnabled)
                 return false;
 
             // Proper configurable chance using shared plugin configuration
-            if (!WestCoastCallouts.Core.PluginConfig.RollChance(WestCoastCallouts.Core.PluginConfig.TerroristAttackChance))
+            if (!WestCoastCallouts.PluginConfig.RollChance(WestCoastCallouts.PluginConfig.TerroristAttackChance))
                 return false;
 
             // Randomly pick scene each time
@@ -319,6 +319,7 @@ namespace WestCoastCallouts.Callouts
                 // attack starts.
                 vehicles[1].IsOnFire = true;
             }
+            attackStarted = true;
         }
 
         // ---------------- CLEANUP ----------------

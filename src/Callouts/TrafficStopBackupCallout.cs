@@ -561,7 +561,7 @@ GameFiber.Wait(1200);
 
                 GameFiber.Wait(1000);
 
-int outcome = 2;
+int outcome = rng.Next(0, 4);
                 
                 if (outcome == 0)
                 {
@@ -714,6 +714,7 @@ int outcome = 2;
             pursuitStarted = true;
             Game.DisplayNotification("~r~Pursuit initiated.");
             Game.DisplayHelp("");
+            LockSuspectsForArrest();
         }
 
         public override void End()

@@ -990,11 +990,13 @@ namespace WestCoastCallouts.Callouts
         private void Success()
         {
             ScheduleCleanupAndShutdown("~b~Dispatch:~s~ Escort complete. You may clear the area.");
+            End();
         }
 
         private void Fail()
         {
             ScheduleCleanupAndShutdown("~b~Dispatch:~s~ Escort terminated. You may leave the area.");
+            End();
         }
 
         private Ped CreateDriver(string model, Vehicle vehicle)

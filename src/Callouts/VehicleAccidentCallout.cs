@@ -587,27 +587,27 @@ namespace WestCoastCallouts.Callouts
                 {
                     HandleAccidentInteraction();
                 }
-            }
 
-            foreach (
-                Vehicle veh in vehicles
-            )
-            {
-                if (
-                    veh != null &&
-                    veh.Exists() &&
-                    veh.IsOnFire
+                foreach (
+                    Vehicle veh in vehicles
                 )
                 {
                     if (
-                        rng.Next(0, 10000) < 3
+                        veh != null &&
+                        veh.Exists() &&
+                        veh.IsOnFire
                     )
                     {
-                        veh.Explode();
+                        if (
+                            rng.Next(0, 10000) < 3
+                        )
+                        {
+                            veh.Explode();
 
-                        Game.DisplayNotification(
-                            "~r~A vehicle exploded!"
-                        );
+                            Game.DisplayNotification(
+                                "~r~A vehicle exploded!"
+                            );
+                        }
                     }
                 }
             }
