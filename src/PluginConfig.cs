@@ -64,6 +64,9 @@ namespace WestCoastCallouts
             // at the end of this method clamps them again along with the callout chances.
             ValidateConfig();
 
+            // Optional; not written to the default file. Points the update check at another server.
+            UpdateVersionUrl = ini.ReadString("Update", "VersionUrl", UpdateChecker.VersionUrl);
+
             DeletePursuitVehicleAfterEnd = ini.ReadBoolean("CustomPursuit", "DeleteVehicleAfterEnd", true);
             DeleteDeadBodiesAfterEnd     = ini.ReadBoolean("CustomPursuit", "DeleteDeadBodiesAfterEnd", true);
 
@@ -421,6 +424,8 @@ namespace WestCoastCallouts
         }
 
         // ── Fields ────────────────────────────────────────────────────────────
+
+        public static string UpdateVersionUrl = UpdateChecker.VersionUrl;
 
         // Debug
         public static bool EnableDebugEndKey = true;

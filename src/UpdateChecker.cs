@@ -6,7 +6,7 @@ namespace WestCoastCallouts
 {
     internal static class UpdateChecker
     {
-        private const string VersionUrl =
+        internal const string VersionUrl =
             "https://raw.githubusercontent.com/IxvaRel/WestCoastCallouts/refs/heads/main/version.txt";
 
         public static void CheckForUpdates()
@@ -22,7 +22,7 @@ namespace WestCoastCallouts
                     // Trim removes the trailing newline a text file usually has, which would
                     // otherwise make the Version parse throw.
                     string latestVersionString =
-                        client.DownloadString(VersionUrl).Trim();
+                        client.DownloadString(PluginConfig.UpdateVersionUrl).Trim();
 
                     Version installedVersion =
                         new Version(VersionInfo.PluginVersion);

@@ -19,14 +19,17 @@ namespace WestCoastCallouts.Tests
     {
         private int _mark;
 
-        public Scene(string ini = null)
+        /// <summary>Settings for every scene: the update check asks a closed port on this machine.</summary>
+        public const string NoUpdateServer = "[Update]\nVersionUrl=http://127.0.0.1:9/version.txt\n";
+
+        public Scene(string ini = "")
         {
             Lspdfr.UnloadPlugin();
             Sim.Reset();
             Lspdfr.Reset();
             string folder = Path.Combine(Path.GetTempPath(), "wcc-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(folder, "plugins", "LSPDFR"));
-            if (ini != null) File.WriteAllText(Path.Combine(folder, "plugins", "LSPDFR", "WestCoastCallouts.ini"), ini);
+            if (ini != null) File.WriteAllText(Path.Combine(folder, "plugins", "LSPDFR", "WestCoastCallouts.ini"), NoUpdateServer + ini);
             Environment.CurrentDirectory = folder;
             _mark = Sim.OutputCount;
             Lspdfr.LoadPlugin(typeof(WestCoastCallouts.PluginConfig).Assembly);
