@@ -229,11 +229,11 @@ namespace WestCoastCallouts.Callouts
             suspect.Inventory.GiveNewWeapon("WEAPON_PISTOL", 60, true);
             suspect.Tasks.StandStill(-1);
 
-            // Up to four nearby peds within 20 units, other than the clerk, are made to flee from
-            // the suspect so the scene reads as a robbery.
+            // Up to four nearby peds within 20 units, other than the clerk and the suspect, are made
+            // to flee from the suspect so the scene reads as a robbery.
             Ped[] bystanders = World.GetEntities(storePosition, 20f, GetEntitiesFlags.ConsiderHumanPeds)
                 .OfType<Ped>()
-                .Where(p => p.Exists() && p != clerk)
+                .Where(p => p.Exists() && p != clerk && p != suspect)
                 .Take(4)
                 .ToArray();
 
@@ -754,7 +754,8 @@ namespace WestCoastCallouts.Callouts
                             GameFiber.Wait(surrenderStayDuration);
 
                             if (suspect != null &&
-                                suspect.Exists())
+                                suspect.Exists() &&
+                                !Functions.IsPedArrested(suspect))
                             {
                                 suspect.Tasks.ClearImmediately();
                                 suspect.BlockPermanentEvents = false;
@@ -942,7 +943,8 @@ namespace WestCoastCallouts.Callouts
                     GameFiber.Yield();
                     waited += 100;
 
-                    if (suspect == null ||
+                    if (!calloutRunning ||
+                        suspect == null ||
                         !suspect.Exists())
                     {
                         return;

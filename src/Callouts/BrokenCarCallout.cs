@@ -29,6 +29,7 @@ namespace WestCoastCallouts.Callouts
 
         private bool playerArrived;
         private bool driverAskedForHelp;
+        private bool driverEnteringVehicle;
         private bool driverEnteredVehicle;
         private bool driverLeavingScene;
 
@@ -190,7 +191,7 @@ namespace WestCoastCallouts.Callouts
 
                 // While the driver is still waiting, he keeps turning to face the player; 180 is
                 // added to the player's heading to get the opposite direction.
-                if (!driverEnteredVehicle && !driverLeavingScene && Game.LocalPlayer.Character.DistanceTo(driver) < 10f)
+                if (!driverEnteringVehicle && !driverLeavingScene && Game.LocalPlayer.Character.DistanceTo(driver) < 10f)
                 {
                     driver.Tasks.AchieveHeading(Game.LocalPlayer.Character.Heading + 180f);
                 }
@@ -237,6 +238,7 @@ namespace WestCoastCallouts.Callouts
 
             brokenVehicle.SetLockedForPlayer(Game.LocalPlayer, false);
 
+            driverEnteringVehicle = true;
             driver.Tasks.ClearImmediately();
             driver.Tasks.EnterVehicle(brokenVehicle, -1);
 

@@ -381,9 +381,9 @@ namespace WestCoastCallouts.Callouts
         private bool IsFireRequestPressed()
         {
             if (PluginConfig.EnableControllerBindings)
-                return Game.IsControlJustPressed(0, PluginConfig.FireUnitRequestController);
+                return Game.IsControlPressed(0, PluginConfig.FireUnitRequestController);
 
-            bool currentPressed = Game.IsKeyDown(PluginConfig.FireUnitRequestKey);
+            bool currentPressed = Game.IsKeyDownRightNow(PluginConfig.FireUnitRequestKey);
             // Edge detection reports only the press itself, so holding the key does not fire the
             // request again.
             bool justPressed = currentPressed && !_fireKeyLatched;
@@ -394,9 +394,9 @@ namespace WestCoastCallouts.Callouts
         private bool IsEndKeyPressed()
         {
             if (PluginConfig.EnableControllerBindings)
-                return Game.IsControlJustPressed(0, PluginConfig.DebugEndController);
+                return Game.IsControlPressed(0, PluginConfig.DebugEndController);
 
-            bool currentPressed = Game.IsKeyDown(PluginConfig.DebugEndKey);
+            bool currentPressed = Game.IsKeyDownRightNow(PluginConfig.DebugEndKey);
             bool justPressed = currentPressed && !_endKeyLatched;
             _endKeyLatched = currentPressed;
             return justPressed;

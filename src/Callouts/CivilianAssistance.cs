@@ -288,9 +288,13 @@ namespace WestCoastCallouts.Callouts
         {
             base.Process();
 
-            // Once Cleanup has run, _ped and the blips may be null, so no handler below may run.
+            // Once Cleanup has run, _ped and the blips may be null, so no handler below may run;
+            // the callout is ended here, whichever path ran Cleanup.
             if (_cleanupRequested)
+            {
+                End();
                 return;
+            }
 
             if (PluginConfig.EnableDebugEndKey && IsEndPressed())
             {

@@ -47,6 +47,11 @@ namespace WestCoastCallouts.Callouts
         private bool _stolenContainmentStarted;
         private bool _stolenPressureNotified;
         private bool _stolenSurrenderStarted;
+        private bool _marinaNotified;
+        private bool _driverOnFootNotified;
+        private bool _passengerHostileNotified;
+        private bool _stillInsideNotified;
+        private bool _evidenceKeyNotified;
         private uint _spawnTime;
         private uint _dialogueTimer;
         private uint _endTimer;
@@ -431,10 +436,10 @@ namespace WestCoastCallouts.Callouts
                 if (_scenePed != null && _scenePed.Exists() && _scenePed.CurrentVehicle == _playerBoat)
                 {
                     float distToMarina = _playerBoat.DistanceTo(_playerBoatSpawn);
-                    if (distToMarina < 40f)
+                    if (distToMarina < 40f && !_marinaNotified)
                     {
-                        // This notification repeats every tick while the boat is within 40 of the
-                        // marina and hasn't yet stopped.
+                        // Shown once, the first tick the boat is within 40 of the marina.
+                        _marinaNotified = true;
                         Game.DisplayNotification("~b~Close to marina. Slow down and stop the boat.");
                     }
 
@@ -487,6 +492,9 @@ namespace WestCoastCallouts.Callouts
                 return;
             }
 
+            // The stolen boat moves, so the distance is measured to the boat, not to its spawn.
+            dist = Game.LocalPlayer.Character.DistanceTo(_targetVehicle);
+
             if (!_stolenContainmentStarted)
             {
                 _stolenContainmentStarted = true;
@@ -535,7 +543,11 @@ namespace WestCoastCallouts.Callouts
                 {
                     if (_scenePed.IsAlive && !_scenePed.IsInAnyVehicle(false))
                     {
-                        Game.DisplayNotification("~r~Driver is on foot. Arrest or neutralize the suspect.");
+                        if (!_driverOnFootNotified)
+                        {
+                            _driverOnFootNotified = true;
+                            Game.DisplayNotification("~r~Driver is on foot. Arrest or neutralize the suspect.");
+                        }
                         _scenePed.Tasks.FightAgainst(Game.LocalPlayer.Character);
                     }
                 }
@@ -543,10 +555,11 @@ namespace WestCoastCallouts.Callouts
                 if (passengerInVehicle)
                 {
                     _secondaryPed.Tasks.FightAgainst(Game.LocalPlayer.Character);
-                    if (dist < 120f)
+                    if (dist < 120f && !_passengerHostileNotified)
                     {
-                        // This message is shown every tick while the passenger is aboard and the
-                        // player is within 120.
+                        // Shown once, the first tick the passenger is aboard and the player is
+                        // within 120.
+                        _passengerHostileNotified = true;
                         Game.DisplayNotification("~r~Passenger is hostile. Keep the boat moving and avoid being boxed in. Try to go front and slow down boat by hitting it!");
                     }
                 }
@@ -581,16 +594,17 @@ namespace WestCoastCallouts.Callouts
                 {
                     // Resolution comes 3.5 s after surrender starts, and only once both suspects
                     // are out of every vehicle.
-                    if (Game.GameTime - _stolenSurrenderTimer > 3500)
+                    if (Game.GameTime - _stolenSurrenderTimer > 3500 && !_sceneResolved)
                     {
                         Game.DisplayNotification("~g~Suspects surrendered to marine units.");
                         Game.DisplaySubtitle("Suspects are in custody.");
                         _sceneResolved = true;
                     }
                 }
-                else
+                else if (!_stillInsideNotified)
                 {
-                    // This repeats every tick until both suspects have left the boat.
+                    // Shown once, while a suspect is still aboard.
+                    _stillInsideNotified = true;
                     Game.DisplayNotification("~y~Suspects are still inside the boat. Maintain containment.");
                 }
             }
@@ -632,8 +646,9 @@ namespace WestCoastCallouts.Callouts
                 }
             }
 
-            if (_evidencePromptShown && !_evidenceCollected && dist < 22f)
+            if (_evidencePromptShown && !_evidenceCollected && dist < 22f && !_evidenceKeyNotified)
             {
+                _evidenceKeyNotified = true;
                 Game.DisplayNotification($"~y~Press {PluginConfig.SearchKey} to secure the evidence.");
             }
 
