@@ -62,6 +62,7 @@ namespace Rage
                 if (_gameThread != null) return;
                 _clock.Start();
                 Player = new Player(new Ped("mp_m_freemode_01", PlayerStart, 0f) { IsPersistent = true });
+                ParkPatrolCar();
                 _gameThread = new Thread(Loop) { IsBackground = true, Name = "game" };
                 _gameThread.Start();
             }
@@ -106,9 +107,14 @@ namespace Rage
                 Player.Character.Health = 200;
                 Player.Character.Position = PlayerStart;
                 Player.Character.ClearMovement();
+                ParkPatrolCar();
                 Input.Clear();
             });
         }
+
+        /// <summary>The player's patrol car, parked beside the start.</summary>
+        private static void ParkPatrolCar() =>
+            new Vehicle("POLICE", PlayerStart + new Vector3(3f, 0f, 0f), 0f) { IsPersistent = true };
 
         internal static int NextId() => Interlocked.Increment(ref _nextId);
 
