@@ -259,6 +259,7 @@ namespace WestCoastCallouts.Callouts
                 while (calloutRunning)
                 {
                     GameFiber.Sleep(2000);
+                    if (!calloutRunning) break;
 
                     if (leaderEngaged && leader != null && leader.Exists() && !leader.IsDead)
                     {
