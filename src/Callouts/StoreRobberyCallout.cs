@@ -181,15 +181,15 @@ namespace WestCoastCallouts.Callouts
                     return;
                 }
 
+                if (robber.IsDead)
+                {
+                    deadBodies.Add(robber);
+                }
                 if (clerk.IsDead || robber.IsDead)
                 {
                     Game.DisplayNotification("~r~One of the involved people is dead.");
                     End();
                     return;
-                }
-                if (robber.IsDead)
-                {
-                    deadBodies.Add(robber);
                 }
 
                 float distance = Game.LocalPlayer.Character.DistanceTo(scenePosition);
