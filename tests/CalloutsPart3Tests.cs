@@ -10,17 +10,6 @@ namespace WestCoastCallouts.Tests
     {
         private static Ped PedOf(int id) => Sim.Get(() => (Ped)Sim.Find(id));
 
-        private static Vector3 RouteTarget() => Sim.Get(() => Sim.RouteTarget.Value);
-
-        /// <summary>Waits until one of the texts has been printed and returns it.</summary>
-        private static string WaitForAny(Scene scene, int seconds, params string[] texts)
-        {
-            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
-            string found;
-            while ((found = texts.FirstOrDefault(scene.Printed)) == null && DateTime.UtcNow < until) Thread.Sleep(50);
-            Assert.True(found != null, "None of " + string.Join(", ", texts) + " was printed.");
-            return found;
-        }
 
         [Fact]
         public void HotPursuitEndsWhenTheArrestEndsThePursuit()
@@ -29,7 +18,7 @@ namespace WestCoastCallouts.Tests
             {
                 scene.Accept("Hot Pursuit");
                 scene.WaitFor("~r~Pursuit initiated.");
-                Vector3 car = RouteTarget();
+                Vector3 car = Scene.RouteTarget();
                 int driver = scene.Find("", e => e is Ped p && p.CurrentVehicle != null && p.DistanceTo(car) < 1f);
                 scene.Run("wait 300");
                 Assert.False(scene.Printed("Pursuit ended"));
@@ -54,7 +43,7 @@ namespace WestCoastCallouts.Tests
                 scene.WaitFor("~s~ Speak to driver", 5);
                 int driver = scene.Find("migrant", e => e is Ped p && p.CurrentVehicle != null && p.SeatIndex == -1);
                 scene.Run("press E");
-                if (WaitForAny(scene, 8, "~r~Driver flees!", "~g~Driver cooperates.") == "~r~Driver flees!")
+                if (scene.WaitForAny(8, "~r~Driver flees!", "~g~Driver cooperates.") == "~r~Driver flees!")
                 {
                     scene.WaitFor("~r~Pursuit initiated.", 5);
                     scene.Run("arrest " + driver);
@@ -79,7 +68,7 @@ namespace WestCoastCallouts.Tests
                 scene.WaitFor("Ambulance confirmed stopped.", 20);
                 Assert.True(Sim.Get(() => Sim.Find(ambulance).DistanceTo(spot)) <= 28.5f);
                 scene.WaitFor("Doctors are on scene", 20);
-                string result = WaitForAny(scene, 15, "~g~Patient is stable.", "~o~Patient is unstable.");
+                string result = scene.WaitForAny(15, "~g~Patient is stable.", "~o~Patient is unstable.");
                 if (result == "~o~Patient is unstable.") scene.WaitFor("Ambulance transporting now.", 5);
                 scene.WaitFor("~b~Injured Ped~s~ concluded.", 10);
                 scene.WaitForEnd("Injured Ped", 5);
@@ -133,11 +122,11 @@ namespace WestCoastCallouts.Tests
             using (Scene scene = new Scene())
             {
                 scene.Accept("Officer Not Responding");
-                Vector3 spot = RouteTarget();
+                Vector3 spot = Scene.RouteTarget();
                 int car = scene.Find("POLICE", e => e.DistanceTo(spot) < 1f);
                 scene.Run("goto " + car);
                 scene.WaitFor("~y~You entered the search area.", 5);
-                WaitForAny(scene, 5, "~b~You:~s~ Hey officer", "~b~You:~s~ Dispatch, I found the patrol vehicle.");
+                scene.WaitForAny(5, "~b~You:~s~ Hey officer", "~b~You:~s~ Dispatch, I found the patrol vehicle.");
                 scene.Run("delete " + car);
                 scene.WaitFor("~b~Officer Not Responding~s~ concluded.", 5);
                 scene.WaitForEnd("Officer Not Responding", 5);

@@ -105,7 +105,7 @@ namespace WestCoastCallouts.Tests
             {
                 scene.Accept("Person With Knife");
                 scene.WaitFor("attacking civilians with a knife.", 5);
-                Vector3 spot = Sim.Get(() => Sim.RouteTarget.Value);
+                Vector3 spot = Scene.RouteTarget();
                 int suspect = scene.Find("a_", e => e is Ped && e.Position.DistanceTo(spot) < 1f);
                 scene.Run("goto route");
                 scene.WaitFor("~r~Suspect attacking nearby civilians!", 5);

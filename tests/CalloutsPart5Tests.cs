@@ -8,8 +8,6 @@ namespace WestCoastCallouts.Tests
 {
     public class CalloutsPart5Tests
     {
-        private static Vector3 RouteTarget() => Sim.Get(() => Sim.RouteTarget.Value);
-
         /// <summary>The id of the ped standing (not seated) within a metre of the spot, the player left out.</summary>
         private static int PedAt(Scene scene, Vector3 spot, float within = 1f) =>
             scene.Find("", e => e is Ped p && p != Sim.Player.Character && p.CurrentVehicle == null && p.DistanceTo(spot) < within);
@@ -18,15 +16,6 @@ namespace WestCoastCallouts.Tests
         private static int[] Occupants(int vehicle) =>
             Sim.Get(() => Sim.AllEntities.OfType<Ped>().Where(p => p.CurrentVehicle == Sim.Find(vehicle)).OrderBy(p => p.SeatIndex).Select(p => p.Id).ToArray());
 
-        /// <summary>Waits until one of the texts has been printed and returns it.</summary>
-        private static string WaitForAny(Scene scene, int seconds, params string[] texts)
-        {
-            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
-            string found;
-            while ((found = texts.FirstOrDefault(scene.Printed)) == null && DateTime.UtcNow < until) Thread.Sleep(50);
-            Assert.True(found != null, "None of " + string.Join(", ", texts) + " was printed.");
-            return found;
-        }
 
         [Fact]
         public void SolicitationOrderAwayEndsAfterTheDialogue()
@@ -34,7 +23,7 @@ namespace WestCoastCallouts.Tests
             using (Scene scene = new Scene())
             {
                 scene.Accept("Solicitation");
-                int hooker = PedAt(scene, RouteTarget());
+                int hooker = PedAt(scene, Scene.RouteTarget());
                 scene.Run("goto " + hooker, "press Y");
                 scene.WaitFor("~b~Officer:~s~ Move along. Do not cause trouble here.", 5);
                 scene.WaitFor("~o~Hooker:~s~ Fine officer.", 5);
@@ -50,10 +39,10 @@ namespace WestCoastCallouts.Tests
             using (Scene scene = new Scene())
             {
                 scene.Accept("Solicitation");
-                int hooker = PedAt(scene, RouteTarget());
+                int hooker = PedAt(scene, Scene.RouteTarget());
                 scene.Run("goto " + hooker, "press X");
                 scene.WaitFor("~o~Hooker:~s~ ", 5);
-                WaitForAny(scene, 5, "~y~The girl is going to the car.", "~g~Girl is waiting for another car.");
+                scene.WaitForAny(5, "~y~The girl is going to the car.", "~g~Girl is waiting for another car.");
                 // Five seconds of dialogue later, the countdown goes on from where it stood.
                 scene.Run("wait 1200");
                 string countdown = scene.Lines.Last(l => l.Contains("Leave the area: ~y~"));
@@ -87,7 +76,7 @@ namespace WestCoastCallouts.Tests
             using (Scene scene = new Scene())
             {
                 scene.Accept("Stolen Police Vehicle");
-                Vector3 spot = RouteTarget();
+                Vector3 spot = Scene.RouteTarget();
                 int[] suspects = Occupants(scene.Find("", e => e is Vehicle && e.DistanceTo(spot) < 1f));
                 scene.Run("goto route");
                 scene.WaitFor("~y~Stolen police vehicle in sight.", 5);
@@ -105,7 +94,7 @@ namespace WestCoastCallouts.Tests
             using (Scene scene = new Scene())
             {
                 scene.Accept("Store Robbery");
-                Vector3 spot = RouteTarget();
+                Vector3 spot = Scene.RouteTarget();
                 int robber = scene.Find("a_m_m_business_01", e => e.DistanceTo(spot) < 5f && ((Ped)e).CurrentTask != "cower");
                 scene.Run("goto route");
                 scene.WaitFor("~y~Stop the robbery.", 5);
@@ -125,7 +114,7 @@ namespace WestCoastCallouts.Tests
             using (Scene scene = new Scene())
             {
                 scene.Accept("Structure Fire");
-                Vector3 centre = RouteTarget();
+                Vector3 centre = Scene.RouteTarget();
                 int[] victims = Sim.Get(() => Sim.AllEntities.OfType<Ped>().Where(p => p.Model.Name == "a_m_y_business_01" && p.DistanceTo(centre) < 30f).Select(p => p.Id).ToArray());
                 DateTime arrived = DateTime.UtcNow;
                 foreach (int victim in victims)
@@ -156,7 +145,7 @@ namespace WestCoastCallouts.Tests
                 scene.WaitFor("~y~Walk around the trailer and inspect the cargo area.", 20);
                 scene.Run("press E");
                 scene.WaitFor("Inspecting cargo...", 5);
-                if (WaitForAny(scene, 20, "~s~ to start pursuit, or wait.", "Suspicious Cargo Inspection completed.") != "Suspicious Cargo Inspection completed.")
+                if (scene.WaitForAny(20, "~s~ to start pursuit, or wait.", "Suspicious Cargo Inspection completed.") != "Suspicious Cargo Inspection completed.")
                 {
                     scene.Run("arrest " + driver);
                     scene.WaitFor("~b~Dispatch:~s~ Suspect is in custody.", 5);
@@ -192,7 +181,7 @@ namespace WestCoastCallouts.Tests
             using (Scene scene = new Scene())
             {
                 scene.Accept("Suspicious Person");
-                int suspect = PedAt(scene, RouteTarget());
+                int suspect = PedAt(scene, Scene.RouteTarget());
                 scene.Run("goto route");
                 scene.WaitFor("~b~Officer: ~s~", 5);
                 scene.Run("kill " + suspect);

@@ -61,6 +61,19 @@ namespace WestCoastCallouts.Tests
 
         public bool Printed(string text) => Lines.Any(l => l.Contains(text));
 
+        /// <summary>Waits until one of the texts has been printed and returns it.</summary>
+        public string WaitForAny(int seconds, params string[] texts)
+        {
+            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
+            string found;
+            while ((found = texts.FirstOrDefault(Printed)) == null && DateTime.UtcNow < until) Thread.Sleep(50);
+            Assert.True(found != null, "None of " + string.Join(", ", texts) + " was printed.");
+            return found;
+        }
+
+        /// <summary>Where the active route blip points.</summary>
+        public static Vector3 RouteTarget() => Sim.Get(() => Sim.RouteTarget.Value);
+
         /// <summary>Starts the callout by name and accepts it; returns once OnCalloutAccepted has returned.</summary>
         public Scene Accept(string callout)
         {
