@@ -709,11 +709,7 @@ namespace WestCoastCallouts.Callouts
             if (currentWaypoint >= waypoints.Count)
                 return destinationPosition;
 
-            // The driver is sent to the waypoint after the current one so it does not slow for
-            // each point it passes; on the last waypoint the index is clamped. Example: with 13
-            // waypoints and currentWaypoint 12, the target is waypoints[12].
-            int lookAhead = Math.Min(currentWaypoint + 1, waypoints.Count - 1);
-            return waypoints[lookAhead];
+            return waypoints[currentWaypoint];
         }
 
         private void HandleSusUnits()
@@ -926,9 +922,9 @@ namespace WestCoastCallouts.Callouts
 
             Game.LogTrivial($"[VIPConvoyEscort] WP {currentWaypoint + 1}/{waypoints.Count} | Dist: {dist}");
 
-            // The 60-unit advance radius works together with the look-ahead target: the driver is
-            // already heading past this point, so it need not get close. When the index runs past
-            // the list, final approach takes over.
+            // Within 60 units the index moves on and the next order targets the following
+            // waypoint, so the driver need not get close. When the index runs past the list,
+            // final approach takes over.
             if (dist <= 60f)
             {
                 currentWaypoint++;
