@@ -45,7 +45,7 @@ namespace ExampleHost
                 case "control": Sim.Input.Press((GameControl)Enum.Parse(typeof(GameControl), arg, true), Milliseconds(words)); break;
                 case "goto": Sim.Do(() => player.Position = Target(words)); break;
                 case "list": Sim.Do(List); break;
-                case "kill": Sim.Do(() => Sim.Kill(Ped(arg))); break;
+                case "kill": Sim.Do(() => Ped(arg).Kill()); break;
                 case "arrest": Sim.Do(() => Sim.Arrest(Ped(arg))); break;
                 case "delete": Sim.Do(() => Entity(arg).Delete()); break;
                 case "enter":

@@ -349,9 +349,8 @@ namespace Rage
 
     public sealed class VehicleDoor
     {
-        public bool IsOpen { get; private set; }
         public bool IsValid() => true;
-        public void Open(bool instantly) => IsOpen = true;
+        public void Open(bool instantly) { }
     }
 
     public sealed class Player

@@ -184,8 +184,6 @@ namespace Rage
             }
         }
 
-        public static void Kill(Ped ped) => ped.Kill();
-
         public static void Arrest(Ped ped)
         {
             ped.IsCuffed = true;
