@@ -10,7 +10,6 @@ namespace WestCoastCallouts.Tests
     {
         private static Ped PedOf(int id) => Sim.Get(() => (Ped)Sim.Find(id));
 
-
         [Fact]
         public void HotPursuitEndsWhenTheArrestEndsThePursuit()
         {

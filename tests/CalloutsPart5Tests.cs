@@ -16,7 +16,6 @@ namespace WestCoastCallouts.Tests
         private static int[] Occupants(int vehicle) =>
             Sim.Get(() => Sim.AllEntities.OfType<Ped>().Where(p => p.CurrentVehicle == Sim.Find(vehicle)).OrderBy(p => p.SeatIndex).Select(p => p.Id).ToArray());
 
-
         [Fact]
         public void SolicitationOrderAwayEndsAfterTheDialogue()
         {

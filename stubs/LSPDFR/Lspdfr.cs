@@ -16,8 +16,6 @@ namespace LSPD_First_Response
         private static Callout _offered;
         private static Callout _running;
 
-        public static bool OnDuty { get; private set; }
-
         /// <summary>The callout offered or running now, or null.</summary>
         public static string CurrentCallout => _running != null && !_running.HasEnded ? NameOf(_running.GetType()) : _offered != null ? NameOf(_offered.GetType()) : null;
 
@@ -47,17 +45,15 @@ namespace LSPD_First_Response
 
         public static void SetDuty(bool onDuty)
         {
-            OnDuty = onDuty;
             Sim.Print("lspdfr", onDuty ? "On duty" : "Off duty");
             RunOnFiber(() => Functions.RaiseOnDutyStateChanged(onDuty));
         }
 
-        /// <summary>Forgets the callouts, the registrations and the duty state.</summary>
+        /// <summary>Forgets the callouts and the registrations.</summary>
         public static void Reset()
         {
             _offered = null;
             _running = null;
-            OnDuty = false;
             lock (Functions.RegisteredCallouts) Functions.RegisteredCallouts.Clear();
         }
 
