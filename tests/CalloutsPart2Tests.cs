@@ -65,6 +65,21 @@ namespace WestCoastCallouts.Tests
         }
 
         [Fact]
+        public void DrugSellerEndedWhileTheSellerBoardsLeavesNoFiberFailing()
+        {
+            using (Scene scene = new Scene())
+            {
+                scene.Accept("DrugSeller");
+                scene.Run("goto route");
+                scene.WaitFor("[notification] ~g~Seller is entering the vehicle.", 30);
+                scene.Run("press End");
+                scene.WaitForEnd("DrugSeller", 5);
+                scene.Run("wait 500");
+                Assert.False(scene.Printed("ended by exception"));
+            }
+        }
+
+        [Fact]
         public void FireCarFireUnitPutsItOut()
         {
             using (Scene scene = new Scene())

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading;
 using Rage;
@@ -174,6 +175,32 @@ namespace WestCoastCallouts.Tests
                 scene.WaitFor("~b~Sidewalk Fight~s~ concluded.", 10);
                 scene.WaitForEnd("Sidewalk Fight", 5);
             }
+        }
+
+        [Fact]
+        public void SidewalkFightStoppedBeforeItsTimerIsNotStartedAgain()
+        {
+            string[] FighterTasks() => Sim.Get(() => Sim.AllEntities.OfType<Ped>()
+                .Where(p => p.CurrentVehicle == null && p != Game.LocalPlayer.Character).Select(p => p.CurrentTask).ToArray());
+
+            // Only the "fight already started" scenario, one of four rolled on accept, has the 4 to
+            // 8 s fight timer; the others play animations at the start or answer the key otherwise.
+            for (int attempt = 0; attempt < 30; attempt++)
+                using (Scene scene = new Scene())
+                {
+                    scene.Accept("Sidewalk Fight");
+                    DateTime accepted = DateTime.UtcNow;
+                    if (FighterTasks().Any(t => t.StartsWith("animation"))) continue;
+                    scene.Run("goto route");
+                    scene.WaitFor("~o~Person B:~s~ ", 5);
+                    scene.Run("press E");
+                    if (scene.WaitForAny(5, "~g~Fight stopped.", "~r~Knife pulled!", "~o~Suspect fled on foot!") != "~g~Fight stopped.") continue;
+                    scene.WaitForEnd("Sidewalk Fight", 10);
+                    Thread.Sleep(Math.Max(0, 8500 - (int)(DateTime.UtcNow - accepted).TotalMilliseconds));
+                    Assert.DoesNotContain(FighterTasks(), t => t.StartsWith("fight"));
+                    return;
+                }
+            Assert.Fail("The scenario with the fight timer never came up.");
         }
     }
 }

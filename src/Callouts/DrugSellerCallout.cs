@@ -760,6 +760,8 @@ namespace WestCoastCallouts.Callouts
                 while (calloutRunning && seller != null && seller.Exists() && buyerVehicle != null && buyerVehicle.Exists())
                 {
                     GameFiber.Yield();
+                    if (!calloutRunning || seller == null || !seller.Exists() || buyerVehicle == null || !buyerVehicle.Exists())
+                        break;
 
                     if (seller.IsInVehicle(buyerVehicle, false))
                     {

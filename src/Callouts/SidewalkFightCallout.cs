@@ -188,12 +188,13 @@ namespace WestCoastCallouts.Callouts
             else if (scenarioType == 2)
             {
                 // The fight starts on a timer of 4 to 8 seconds, so it can begin before or after
-                // the player arrives; it is skipped if either ped is gone.
+                // the player arrives; it is skipped once the scene is resolved, the callout has
+                // ended or either ped is gone.
                 GameFiber.StartNew(delegate ()
                 {
                     GameFiber.Wait(rng.Next(4000, 8000));
 
-                    if (pedA.Exists() && pedB.Exists())
+                    if (!resolved && calloutRunning && pedA.Exists() && pedB.Exists())
                     {
                         pedA.Tasks.FightAgainst(pedB);
                         pedB.Tasks.FightAgainst(pedA);
