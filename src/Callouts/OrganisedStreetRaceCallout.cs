@@ -129,7 +129,7 @@ namespace WestCoastCallouts.Callouts
                 raceDrivers[i] = driver;
 
                 // Only the first car carries a blip and route; arrival distance is also measured
-                // to raceVehicles[0].
+                // to raceVehicles[0] while it exists.
                 if (i == 0)
                 {
                     leadBlip = vehicle.AttachBlip();
@@ -191,8 +191,8 @@ namespace WestCoastCallouts.Callouts
                     return;
                 }
 
-                // Measured to the first car even if it no longer exists while other cars remain.
-                float distanceToFirst = Game.LocalPlayer.Character.DistanceTo(raceVehicles[0]);
+                // Measured to the first car still in the world; the check above leaves at least one.
+                float distanceToFirst = Game.LocalPlayer.Character.DistanceTo(raceVehicles.First(v => v != null && v.Exists()));
 
                 if (!playerArrived && distanceToFirst < 90f)
                 {
