@@ -297,6 +297,7 @@ namespace WestCoastCallouts.Callouts
                         if (Game.IsKeyDownRightNow(
                                 PluginConfig.CalmKey) ||
 
+                            PluginConfig.EnableControllerBindings &&
                             Game.IsControlPressed(
                                 0,
                                 PluginConfig.CalmController))
@@ -311,6 +312,7 @@ namespace WestCoastCallouts.Callouts
                         if (Game.IsKeyDownRightNow(
                                 PluginConfig.SurrenderKey) ||
 
+                            PluginConfig.EnableControllerBindings &&
                             Game.IsControlPressed(
                                 0,
                                 PluginConfig.SurrenderController))
@@ -452,6 +454,10 @@ namespace WestCoastCallouts.Callouts
                 3000);
 
             GameFiber.Wait(1500);
+
+            // A suspect that died or was removed during the wait is left to MainLogic.
+            if (suspect == null || !suspect.Exists() || suspect.IsDead)
+                return;
 
             int result = rng.Next(0, 100);
 
