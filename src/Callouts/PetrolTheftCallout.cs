@@ -299,7 +299,7 @@ namespace WestCoastCallouts.Callouts
                     Game.DisplayHelp($"~y~{PluginConfig.TalkKey}~s~ / {PluginConfig.TalkController} Talk to shopkeeper");
 
                     if (Game.IsKeyDownRightNow(PluginConfig.TalkKey) ||
-                        Game.IsControlPressed(0, PluginConfig.TalkController))
+                        (PluginConfig.EnableControllerBindings && Game.IsControlPressed(0, PluginConfig.TalkController)))
                     {
                         talkedToShopkeeper = true;
                         // Runs on this fiber, so its waits hold the loop for about 6.5 seconds.
@@ -314,7 +314,7 @@ namespace WestCoastCallouts.Callouts
                     Game.DisplayHelp($"Hold ~y~{PluginConfig.PursuitKey}~s~ / {PluginConfig.PursuitController} to start pursuit.");
 
                     if (Game.IsKeyDownRightNow(PluginConfig.PursuitKey) ||
-                        Game.IsControlPressed(0, PluginConfig.PursuitController))
+                        (PluginConfig.EnableControllerBindings && Game.IsControlPressed(0, PluginConfig.PursuitController)))
                     {
                         StartPursuit();
                     }
@@ -395,8 +395,9 @@ namespace WestCoastCallouts.Callouts
             {
                 GameFiber.Wait(2000);
 
-                // The driver or car may have gone during the wait, so the outcome is skipped.
-                if (driver == null || suspectCar == null || !driver.Exists() || !suspectCar.Exists())
+                // The callout may have ended or the driver or car gone during the wait, so the
+                // outcome is skipped.
+                if (!calloutRunning || driver == null || suspectCar == null || !driver.Exists() || !suspectCar.Exists())
                     return;
 
                 int roll = rng.Next(0, 100);
@@ -414,15 +415,16 @@ namespace WestCoastCallouts.Callouts
 
                     GameFiber.Wait(1500);
 
-                    if (driver.Exists())
+                    if (calloutRunning && driver.Exists())
                     {
                         driver.Tasks.PutHandsUp(-1, Game.LocalPlayer.Character);
                     }
 
                     GameFiber.Wait(5000);
-                    // Ends from this fiber; End clears calloutRunning so the main loop stops on
-                    // its next pass.
-                    End();
+                    // Ends from this fiber unless the callout has already ended; End clears
+                    // calloutRunning so the main loop stops on its next pass.
+                    if (calloutRunning)
+                        End();
                 }
                 else
                 {
