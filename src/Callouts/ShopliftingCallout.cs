@@ -238,7 +238,7 @@ namespace WestCoastCallouts.Callouts
                 if (sceneStarted && !resolved && distance < 10f)
                 {
                     if (Game.IsKeyDownRightNow(PluginConfig.TalkKey) ||
-                        Game.IsControlPressed(0, PluginConfig.TalkController))
+                        (PluginConfig.EnableControllerBindings && Game.IsControlPressed(0, PluginConfig.TalkController)))
                     {
                         resolved = true;
                         // The branch waits on this fiber for several seconds, so the loop,
@@ -246,7 +246,7 @@ namespace WestCoastCallouts.Callouts
                         StartTalkBranch();
                     }
                     else if (Game.IsKeyDownRightNow(PluginConfig.NegotiateKey) ||
-                             Game.IsControlPressed(0, PluginConfig.NegotiateController))
+                             (PluginConfig.EnableControllerBindings && Game.IsControlPressed(0, PluginConfig.NegotiateController)))
                     {
                         resolved = true;
                         StartOrderBranch();
@@ -296,11 +296,12 @@ namespace WestCoastCallouts.Callouts
                 offender.Tasks.PutHandsUp(-1, Game.LocalPlayer.Character);
 
                 // End runs on a separate fiber after a delay so the surrender animation can play
-                // while the main loop keeps running.
+                // while the main loop keeps running; it is skipped if the callout ended meanwhile.
                 GameFiber.StartNew(delegate ()
                 {
                     GameFiber.Wait(4000);
-                    End();
+                    if (calloutRunning)
+                        End();
                 });
             }
             else if (outcome == 1)
@@ -345,7 +346,8 @@ namespace WestCoastCallouts.Callouts
                 GameFiber.StartNew(delegate ()
                 {
                     GameFiber.Wait(3000);
-                    End();
+                    if (calloutRunning)
+                        End();
                 });
             }
             else if (rng.Next(0, 100) < 50)
@@ -380,7 +382,7 @@ namespace WestCoastCallouts.Callouts
             }
 
             if (Game.IsKeyDownRightNow(PluginConfig.PursuitKey) ||
-                Game.IsControlPressed(0, PluginConfig.PursuitController))
+                (PluginConfig.EnableControllerBindings && Game.IsControlPressed(0, PluginConfig.PursuitController)))
             {
                 StartPursuit();
             }
