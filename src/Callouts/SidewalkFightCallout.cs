@@ -302,7 +302,7 @@ namespace WestCoastCallouts.Callouts
                 if (playerArrived && !resolved && Game.LocalPlayer.Character.DistanceTo(scenePosition) < 10f)
                 {
                     if (Game.IsKeyDownRightNow(PluginConfig.SearchKey) ||
-                        Game.IsControlPressed(0, PluginConfig.SearchController))
+                        (PluginConfig.EnableControllerBindings && Game.IsControlPressed(0, PluginConfig.SearchController)))
                     {
                         resolved = true;
 
@@ -319,7 +319,8 @@ namespace WestCoastCallouts.Callouts
                             GameFiber.StartNew(delegate ()
                             {
                                 GameFiber.Wait(2500);
-                                End();
+                                if (calloutRunning)
+                                    End();
                             });
                         }
                         else if (scenarioType == 1)
@@ -337,7 +338,8 @@ namespace WestCoastCallouts.Callouts
                                 GameFiber.StartNew(delegate ()
                                 {
                                     GameFiber.Wait(5000);
-                                    End();
+                                    if (calloutRunning)
+                                        End();
                                 });
                             }
                             else
@@ -349,7 +351,8 @@ namespace WestCoastCallouts.Callouts
                                 GameFiber.StartNew(delegate ()
                                 {
                                     GameFiber.Wait(5000);
-                                    End();
+                                    if (calloutRunning)
+                                        End();
                                 });
                             }
                         }
@@ -367,7 +370,8 @@ namespace WestCoastCallouts.Callouts
                             GameFiber.StartNew(delegate ()
                             {
                                 GameFiber.Wait(5000);
-                                End();
+                                if (calloutRunning)
+                                    End();
                             });
                         }
                     }
@@ -376,8 +380,8 @@ namespace WestCoastCallouts.Callouts
         }
 
         /// <summary>
-        /// Also called by the delayed fibers; the Exists checks cover peds that are already
-        /// dismissed or removed.
+        /// Also called by the delayed fibers while the callout still runs; the Exists checks cover
+        /// peds that are already dismissed or removed.
         /// </summary>
         public override void End()
         {
