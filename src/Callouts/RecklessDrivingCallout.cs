@@ -122,7 +122,7 @@ namespace WestCoastCallouts.Callouts
         private bool IsPursuitKeyPressed()
         {
             return Game.IsKeyDownRightNow(PluginConfig.PursuitKey) ||
-                   Game.IsControlPressed(0, PluginConfig.PursuitController);
+                   (PluginConfig.EnableControllerBindings && Game.IsControlPressed(0, PluginConfig.PursuitController));
         }
 
         /// <summary>
