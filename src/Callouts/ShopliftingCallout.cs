@@ -283,6 +283,10 @@ namespace WestCoastCallouts.Callouts
             Game.DisplaySubtitle("~o~Suspect:~s~ " + offenderLines[rng.Next(offenderLines.Length)], 3500);
             GameFiber.Wait(2000);
 
+            // An offender that died or was removed during the dialogue is left to MainLogic.
+            if (!offender.Exists() || offender.IsDead)
+                return;
+
             // Next(0, 4) yields 0 to 3; outcomes 1 and 3 both flee, giving 50% flee, 25% comply
             // and 25% fight.
             int outcome = rng.Next(0, 4);

@@ -362,6 +362,11 @@ namespace WestCoastCallouts.Callouts
                             GameFiber.Wait(1200);
                             Game.DisplaySubtitle("~o~Person B:~s~ Yeah... we're done.", 3000);
 
+                            // A fighter that died or was removed during the wait is left to the
+                            // checks at the top of the loop.
+                            if (!pedA.Exists() || !pedB.Exists() || pedA.IsDead || pedB.IsDead)
+                                continue;
+
                             pedA.Tasks.PutHandsUp(-1, Game.LocalPlayer.Character);
                             pedB.Tasks.PutHandsUp(-1, Game.LocalPlayer.Character);
 
