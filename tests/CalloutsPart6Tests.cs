@@ -23,8 +23,12 @@ namespace WestCoastCallouts.Tests
             using (Scene scene = new Scene())
             {
                 scene.Accept("Suspicious House Watch");
-                scene.Run("goto 1041.79 -436.88 65.74");
+                // North-east of the route's start, where the first entrant spawns: he turns to face
+                // the officer (game heading 315) as he spots him.
+                scene.Run("goto 1044.79 -433.88 65.74");
                 scene.WaitFor("Suspect spotted police and is fleeing.", 10);
+                int first = All("a_m_y_business_01").Min();
+                Assert.InRange(Sim.Get(() => Sim.Find(first).Heading), 314f, 316f);
                 foreach (int id in All("a_m_y_business_01")) scene.Run("arrest " + id);
                 scene.WaitFor("~b~Dispatch~s~: Pursuit concluded. Code 4.", 15);
                 scene.WaitFor("Callout concluded.", 5);
@@ -82,7 +86,13 @@ namespace WestCoastCallouts.Tests
                 scene.Accept("Traffic Stop Backup");
                 scene.Run("goto route");
                 scene.WaitFor("~y~Officer is waiting for backup.", 10);
-                scene.Run("wait 2500", "press X");
+                scene.Run("wait 2500");
+                // The player talks from north-east of the officer, who turns to face him (game heading 315).
+                int officer = All("s_m_y_cop_01").Single();
+                Vector3 at = Sim.Get(() => Sim.Find(officer).Position) + new Vector3(3f, 3f, 0f);
+                scene.Run(FormattableString.Invariant($"goto {at.X} {at.Y} {at.Z}"), "press X");
+                scene.WaitFor("~b~Officer:~s~", 10);
+                Assert.InRange(Sim.Get(() => Sim.Find(officer).Heading), 314f, 316f);
                 // Each of the four written outcomes can come.
                 Until(() => new[] { "complying.", "fleeing!", "resisting!", "speeding off!" }.Any(o => scene.Printed("Driver is " + o)), 25);
                 // Every roll ends at once when the suspect driver is down.

@@ -426,10 +426,9 @@ namespace WestCoastCallouts.Callouts
                     {
                         float d = player.DistanceTo(ped);
 
-                        // NOTICE_RADIUS is larger than TALK_RADIUS, so spotting the officer
-                        // happens at TALK_RADIUS (6 m). One spotted entrant sends the whole group
-                        // and the target into a pursuit.
-                        if (d <= TALK_RADIUS)
+                        // An entrant spots the officer within NOTICE_RADIUS (12 m). One spotted
+                        // entrant sends the whole group and the target into a pursuit.
+                        if (d <= NOTICE_RADIUS)
                         {
                             FacePlayer(ped, player);
 
@@ -955,14 +954,14 @@ namespace WestCoastCallouts.Callouts
         }
 
         /// <summary>
-        /// Returns degrees from the +X axis, normalized to 0–360. For example, dx = 0 and dy = 1
-        /// gives 90, and dx = -1 and dy = 0 gives 180.
+        /// Returns the game heading (0 faces +Y, growing counter-clockwise), normalized to 0–360.
+        /// For example, dx = 0 and dy = 1 gives 0, and dx = -1 and dy = 0 gives 90.
         /// </summary>
         private float GetHeadingTo(Vector3 from, Vector3 to)
         {
             float dx = to.X - from.X;
             float dy = to.Y - from.Y;
-            double angle = Math.Atan2(dy, dx) * 180.0 / Math.PI;
+            double angle = Math.Atan2(-dx, dy) * 180.0 / Math.PI;
 
             if (angle < 0.0)
                 angle += 360.0;

@@ -492,10 +492,10 @@ StartOfficerExitSequence();
             float dx = to.X - from.X;
             float dy = to.Y - from.Y;
 
-            // Atan2 is given (dx, dy), so 0 points along +Y and the angle grows toward +X. A
-            // target at (1, 0) from the origin gives 90; a target at (-1, 0) gives -90, which
-            // becomes 270 on the next line.
-            float heading = (float)(Math.Atan2(dx, dy) * 180d / Math.PI);
+            // Atan2 is given (-dx, dy), so 0 points along +Y and the angle grows toward -X, as the
+            // game's headings do. A target at (-1, 0) from the origin gives 90; a target at (1, 0)
+            // gives -90, which becomes 270 on the next line.
+            float heading = (float)(Math.Atan2(-dx, dy) * 180d / Math.PI);
 
             // Keeps the result in the 0 to 360 range used by ped headings.
             if (heading < 0f) heading += 360f;
