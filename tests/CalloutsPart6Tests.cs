@@ -157,5 +157,17 @@ namespace WestCoastCallouts.Tests
                 scene.WaitForEnd("Wrong Parked Vehicles", 5);
             }
         }
+
+        [Fact]
+        public void WrongParkedVehiclesEndedBeforeArrivalLeavesNoRoute()
+        {
+            using (Scene scene = new Scene())
+            {
+                scene.Accept("Wrong Parked Vehicles");
+                scene.Run("wait 500", "press End");
+                scene.WaitForEnd("Wrong Parked Vehicles", 5);
+                Assert.Null(Sim.Get(() => Sim.RouteTarget));
+            }
+        }
     }
 }

@@ -283,9 +283,16 @@ namespace WestCoastCallouts.Callouts
         public override void End()
         {
             // End can be reached from the debug key, the tow sequence or its error handler.
-            // Clearing this flag stops the main loop, and entities are dismissed instead of
-            // deleted, so the game cleans them up later.
+            // Clearing this flag stops the main loop. The scene blip and its route go if the
+            // player never arrived, and entities are dismissed instead of deleted, so the game
+            // cleans them up later.
             calloutRunning = false;
+
+            if (sceneBlip != null && sceneBlip.Exists())
+            {
+                sceneBlip.DisableRoute();
+                sceneBlip.Delete();
+            }
 
             if (sceneVehicles != null)
                 foreach (var v in sceneVehicles)
