@@ -241,9 +241,10 @@ namespace WestCoastCallouts.Callouts
 			        _fightWarningUsed = true;
 			
 			        // There is an even chance that the warning stops the fight and leads to
-			        // payment. Otherwise it escalates to a pursuit.
+			        // payment, whose lines sleep on their own fiber so Process never does.
+			        // Otherwise it escalates to a pursuit.
 			        if (PluginConfig.RollChance(50))
-			            ResolveFightByPayment();
+			            GameFiber.StartNew(ResolveFightByPayment);
 			        else
 			            StartPursuitBranch();
 			    }
@@ -914,9 +915,9 @@ private void SceneFiber()
 		
 		        if (_driver != null && _driver.Exists())
 		        {
-		            // Dead peds are always deleted. Live ones are deleted only when the setting
-		            // asks for it, and are otherwise returned to ambient control.
-		            if (PluginConfig.DeleteDeadBodiesAfterEnd || !_driver.IsAlive)
+		            // Dead peds are deleted when the setting asks for it. Live ones, cuffed or not,
+		            // are never deleted, and are returned to ambient control.
+		            if (PluginConfig.DeleteDeadBodiesAfterEnd && !_driver.IsAlive)
 		            {
 		                _driver.Delete();
 		            }
@@ -929,7 +930,7 @@ private void SceneFiber()
 		
 		        if (_passenger != null && _passenger.Exists())
 		        {
-		            if (PluginConfig.DeleteDeadBodiesAfterEnd || !_passenger.IsAlive)
+		            if (PluginConfig.DeleteDeadBodiesAfterEnd && !_passenger.IsAlive)
 		            {
 		                _passenger.Delete();
 		            }
@@ -943,6 +944,7 @@ private void SceneFiber()
 		        if (_hasPursuitHandle)
 		        {
 		            try { Functions.SetPursuitIsActiveForPlayer(_pursuitHandle, false); } catch { }
+		            try { if (Functions.IsPursuitStillRunning(_pursuitHandle)) Functions.ForceEndPursuit(_pursuitHandle); } catch { }
 		        }
 		    }
 		    catch (Exception ex)
