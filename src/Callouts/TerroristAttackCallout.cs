@@ -50,6 +50,7 @@ namespace WestCoastCallouts.Callouts
         bool attackInitialized;
 
         RelationshipGroup terroristGroup;
+        LHandle pursuit;
 
         int sceneIndex;
 
@@ -270,7 +271,7 @@ namespace WestCoastCallouts.Callouts
 
             // The pursuit is created before the player check, so it still exists even when
             // StartAttack returns early.
-            LHandle pursuit = Functions.CreatePursuit();
+            pursuit = Functions.CreatePursuit();
             Functions.SetPursuitIsActiveForPlayer(pursuit, true);
 
             Ped player = Game.LocalPlayer.Character;
@@ -328,6 +329,8 @@ namespace WestCoastCallouts.Callouts
         {
             // Cleared first so MainLogic stops before the base class tears down the callout.
             calloutRunning = false;
+
+            if (pursuit != null && Functions.IsPursuitStillRunning(pursuit)) Functions.ForceEndPursuit(pursuit);
 
             base.End();
 
