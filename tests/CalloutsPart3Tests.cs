@@ -78,7 +78,7 @@ namespace WestCoastCallouts.Tests
         }
 
         [Fact]
-        public void InterpolRedNoticeEndsWithTheLeaderDeadAndTheGroupStopsFighting()
+        public void InterpolRedNoticeEndsWithTheLeaderDeadAndTheGroupStopsFightingAndIsReleased()
         {
             using (Scene scene = new Scene())
             {
@@ -93,6 +93,7 @@ namespace WestCoastCallouts.Tests
                 scene.Run("wait 2500");
                 Assert.DoesNotContain(Sim.Get(() => Sim.AllEntities.OfType<Ped>().Where(p => p.Model.Name.Contains("salvagoon")).Select(p => p.CurrentTask).ToArray()),
                     task => task.StartsWith("fight"));
+                Assert.DoesNotContain(Sim.Get(() => Sim.AllEntities.OfType<Ped>().Where(p => p.Model.Name.Contains("salvagoon") && !p.IsDead).Select(p => p.IsPersistent).ToArray()), persistent => persistent);
             }
         }
 

@@ -436,12 +436,14 @@ namespace WestCoastCallouts.Callouts
                 if (leaderBlip != null && leaderBlip.Exists()) leaderBlip.Delete();
 
                 // Living peds get permanent events re-enabled and their fight task cleared before
-                // wandering, so they stop forcing combat on the player once the callout is over.
+                // wandering, so they stop forcing combat on the player once the callout is over,
+                // and are dismissed so the game can remove them.
                 if (leader != null && leader.Exists())
                 {
                     leader.BlockPermanentEvents = false;
                     leader.Tasks.ClearImmediately();
                     leader.Tasks.Wander();
+                    if (!leader.IsDead) leader.Dismiss();
                 }
 
                 for (int i = 0; i < members.Count; i++)
@@ -452,6 +454,7 @@ namespace WestCoastCallouts.Callouts
                         member.BlockPermanentEvents = false;
                         member.Tasks.ClearImmediately();
                         member.Tasks.Wander();
+                        if (!member.IsDead) member.Dismiss();
                     }
                 }
 
