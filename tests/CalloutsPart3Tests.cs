@@ -98,11 +98,12 @@ namespace WestCoastCallouts.Tests
         }
 
         [Fact]
-        public void MurderTipLeadsToTheSuspectAndEndsWhenHeDies()
+        public void MurderTipLeadsToTheSuspectAndEndsWhenHeDiesAndReleasesBodyAndSuspect()
         {
             using (Scene scene = new Scene())
             {
                 scene.Accept("Murder");
+                int body = scene.Find("a_m_m_business_01");
                 scene.Run("wait 100", "goto route");
                 scene.WaitFor("[help] Request a coroner unit.", 5);
                 scene.WaitFor("CCTV shows a suspicious person nearby.", 55);
@@ -113,6 +114,7 @@ namespace WestCoastCallouts.Tests
                 scene.Run("kill " + suspect);
                 scene.WaitFor("~b~Murder~s~ concluded.", 5);
                 scene.WaitForEnd("Murder", 5);
+                Assert.False(Sim.Get(() => PedOf(body).IsPersistent || PedOf(suspect).IsPersistent));
             }
         }
 

@@ -748,7 +748,7 @@ namespace WestCoastCallouts.Callouts
 
         /// <summary>
         /// Runs at most once. Clearing calloutRunning stops MainLogic and every fiber that loops on
-        /// it. The body is left in the world with event blocking lifted.
+        /// it. The body and the suspect are released to the game with event blocking lifted.
         /// </summary>
         private void Cleanup()
         {
@@ -775,18 +775,19 @@ namespace WestCoastCallouts.Callouts
                 if (body != null && body.Exists())
                 {
                     body.BlockPermanentEvents = false;
-
+                    body.Dismiss();
                 }
                 if (suspect != null && suspect.Exists())
                 {
                     suspect.BlockPermanentEvents = false;
 
-                    // An arrested suspect is left as is. Any other suspect is released to wander.
+                    // An arrested suspect keeps his tasks. Any other suspect is released to wander.
                     if (!Functions.IsPedArrested(suspect))
                     {
                         suspect.Tasks.ClearImmediately();
                         suspect.Tasks.Wander();
                     }
+                    suspect.Dismiss();
                 }
                 // Only a pursuit that is still running is force-ended.
                 if (pursuitStarted
