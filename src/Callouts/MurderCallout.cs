@@ -493,11 +493,13 @@ namespace WestCoastCallouts.Callouts
 
                         suspect.Tasks.ClearSecondary();
                     }
-                    // Reissued every frame until the suspect is found, but only on foot.
+                    // Reissued on any frame the suspect is idle until found, but only on foot, so
+                    // the stand-still and behaviour tasks are not overridden.
                     if (!pursuitStarted
                         && !suspectFound)
                     {
-                        if (!suspect.IsInAnyVehicle(false))
+                        if (!suspect.IsInAnyVehicle(false)
+                            && suspect.Tasks.CurrentTaskStatus == TaskStatus.None)
                         {
                             suspect.Tasks.Wander();
                         }
