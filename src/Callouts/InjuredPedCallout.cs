@@ -86,9 +86,9 @@ namespace WestCoastCallouts.Callouts
                 catch (Exception e)
                 {
                     Game.LogTrivial($"[InjuredPedCallout] Fiber '{name}' failed: {e}");
-                    // Any fiber failure tears down the whole scene rather than leaving
-                    // half-spawned entities behind.
-                    CleanupEntities(false);
+                    // Any fiber failure ends the callout and tears down the whole scene rather
+                    // than leaving half-spawned entities behind.
+                    if (calloutRunning) End();
                 }
             });
         }
@@ -284,8 +284,8 @@ namespace WestCoastCallouts.Callouts
                 if (!IsValid(ambulanceDriver))
                 {
                     // Without a driver the ambulance can never arrive, so the whole callout is
-                    // torn down.
-                    CleanupEntities(false);
+                    // torn down and ended.
+                    if (calloutRunning) End();
                     return;
                 }
 
@@ -328,7 +328,7 @@ namespace WestCoastCallouts.Callouts
             catch (Exception e)
             {
                 Game.LogTrivial($"[InjuredPedCallout] SpawnAmbulance failed: {e}");
-                CleanupEntities(false);
+                if (calloutRunning) End();
             }
         }
 
@@ -391,7 +391,7 @@ namespace WestCoastCallouts.Callouts
             catch (Exception e)
             {
                 LogMedical("CheckAmbulanceArrival failed: " + e);
-                CleanupEntities(false);
+                if (calloutRunning) End();
             }
         }
 
@@ -516,7 +516,7 @@ namespace WestCoastCallouts.Callouts
             catch (Exception e)
             {
                 LogMedical("SpawnMedicalCrew exception: " + e);
-                CleanupEntities(false);
+                if (calloutRunning) End();
             }
         }
         private void ResolveMedical()
@@ -575,7 +575,7 @@ namespace WestCoastCallouts.Callouts
             catch (Exception e)
             {
                 Game.LogTrivial($"[InjuredPedCallout] ResolveMedical failed: {e}");
-                CleanupEntities(false);
+                if (calloutRunning) End();
             }
         }
 
@@ -619,7 +619,7 @@ namespace WestCoastCallouts.Callouts
             catch (Exception e)
             {
                 LogMedical("TransportPatient failed: " + e);
-                CleanupEntities(false);
+                if (calloutRunning) End();
             }
         }
 
