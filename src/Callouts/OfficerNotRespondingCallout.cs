@@ -293,7 +293,7 @@ namespace WestCoastCallouts.Callouts
 
                 GameFiber.Wait(10000);
 
-                End();
+                if (calloutRunning) End();
             });
         }
         /// <summary>
@@ -339,7 +339,7 @@ namespace WestCoastCallouts.Callouts
 
                 GameFiber.Wait(6500);
 
-                End();
+                if (calloutRunning) End();
             });
         }
 
