@@ -406,6 +406,7 @@ namespace WestCoastCallouts.Callouts
             // This wait blocks the calling fiber, the main loop, so for about 3.5 seconds no
             // end-key, death or pursuit checks run.
             GameFiber.Wait(3500);
+            if (!calloutRunning) return;
 
             int comply =
                 rng.Next(0, 100);
@@ -423,6 +424,7 @@ namespace WestCoastCallouts.Callouts
                 GameFiber.StartNew(() =>
                 {
                     GameFiber.Wait(1500);
+                    if (!calloutRunning) return;
 
                     if (driver == null ||
                         !driver.Exists() ||
@@ -481,8 +483,8 @@ namespace WestCoastCallouts.Callouts
                     GameFiber.Wait(1500);
                     // End is reached on this path whether or not any ped actually left the truck
                     // or fled, so the cooperate branch always closes the callout about four
-                    // seconds after it begins.
-                    End();
+                    // seconds after it begins, unless it was ended meanwhile.
+                    if (calloutRunning) End();
                 });
             }
             else
