@@ -136,7 +136,7 @@ namespace WestCoastCallouts.Tests
         }
 
         [Fact]
-        public void OfficerUnderFireSuspectKeepsFleeingInThePursuitUntilArrested()
+        public void OfficerUnderFireSuspectKeepsFleeingInThePursuitUntilArrestedAndThePedsAreReleased()
         {
             using (Scene scene = new Scene())
             {
@@ -150,6 +150,8 @@ namespace WestCoastCallouts.Tests
                 scene.Run("arrest " + suspect);
                 scene.WaitFor("~b~Officer Under Fire~s~ concluded.", 5);
                 scene.WaitForEnd("Officer Under Fire", 5);
+                int officer = scene.Find("s_m_y_cop_01");
+                Assert.False(Sim.Get(() => PedOf(officer).IsPersistent || PedOf(suspect).IsPersistent));
             }
         }
     }

@@ -330,8 +330,8 @@ namespace WestCoastCallouts.Callouts
         }
 
         /// <summary>
-        /// Peds are released to wander rather than deleted, so they stay in the world once the
-        /// callout ends; only the bike and the blips are removed.
+        /// Peds are released to wander and dismissed rather than deleted, so they stay in the world
+        /// until the game removes them; only the bike and the blips are removed.
         /// </summary>
         private void Cleanup()
         {
@@ -345,6 +345,7 @@ namespace WestCoastCallouts.Callouts
                 officer.BlockPermanentEvents = false;
                 officer.Tasks.ClearImmediately();
                 officer.Tasks.Wander();
+                officer.Dismiss();
             }
 
             if (suspect != null && suspect.Exists())
@@ -352,6 +353,7 @@ namespace WestCoastCallouts.Callouts
                 suspect.BlockPermanentEvents = false;
                 suspect.Tasks.ClearImmediately();
                 suspect.Tasks.Wander();
+                suspect.Dismiss();
             }
 
 
