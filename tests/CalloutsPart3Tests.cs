@@ -78,7 +78,7 @@ namespace WestCoastCallouts.Tests
         }
 
         [Fact]
-        public void InterpolRedNoticeEndsWithTheLeaderDeadAndTheGroupStopsFighting()
+        public void InterpolRedNoticeEndsWithTheLeaderDeadAndTheGroupStopsFightingAndIsReleased()
         {
             using (Scene scene = new Scene())
             {
@@ -93,15 +93,17 @@ namespace WestCoastCallouts.Tests
                 scene.Run("wait 2500");
                 Assert.DoesNotContain(Sim.Get(() => Sim.AllEntities.OfType<Ped>().Where(p => p.Model.Name.Contains("salvagoon")).Select(p => p.CurrentTask).ToArray()),
                     task => task.StartsWith("fight"));
+                Assert.DoesNotContain(Sim.Get(() => Sim.AllEntities.OfType<Ped>().Where(p => p.Model.Name.Contains("salvagoon") && !p.IsDead).Select(p => p.IsPersistent).ToArray()), persistent => persistent);
             }
         }
 
         [Fact]
-        public void MurderTipLeadsToTheSuspectAndEndsWhenHeDies()
+        public void MurderTipLeadsToTheSuspectAndEndsWhenHeDiesAndReleasesBodyAndSuspect()
         {
             using (Scene scene = new Scene())
             {
                 scene.Accept("Murder");
+                int body = scene.Find("a_m_m_business_01");
                 scene.Run("wait 100", "goto route");
                 scene.WaitFor("[help] Request a coroner unit.", 5);
                 scene.WaitFor("CCTV shows a suspicious person nearby.", 55);
@@ -112,6 +114,7 @@ namespace WestCoastCallouts.Tests
                 scene.Run("kill " + suspect);
                 scene.WaitFor("~b~Murder~s~ concluded.", 5);
                 scene.WaitForEnd("Murder", 5);
+                Assert.False(Sim.Get(() => PedOf(body).IsPersistent || PedOf(suspect).IsPersistent));
             }
         }
 
@@ -133,7 +136,7 @@ namespace WestCoastCallouts.Tests
         }
 
         [Fact]
-        public void OfficerUnderFireSuspectKeepsFleeingInThePursuitUntilArrested()
+        public void OfficerUnderFireSuspectKeepsFleeingInThePursuitUntilArrestedAndThePedsAreReleased()
         {
             using (Scene scene = new Scene())
             {
@@ -147,6 +150,8 @@ namespace WestCoastCallouts.Tests
                 scene.Run("arrest " + suspect);
                 scene.WaitFor("~b~Officer Under Fire~s~ concluded.", 5);
                 scene.WaitForEnd("Officer Under Fire", 5);
+                int officer = scene.Find("s_m_y_cop_01");
+                Assert.False(Sim.Get(() => PedOf(officer).IsPersistent || PedOf(suspect).IsPersistent));
             }
         }
     }

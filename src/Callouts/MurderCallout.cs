@@ -493,11 +493,13 @@ namespace WestCoastCallouts.Callouts
 
                         suspect.Tasks.ClearSecondary();
                     }
-                    // Reissued every frame until the suspect is found, but only on foot.
+                    // Reissued on any frame the suspect is idle until found, but only on foot, so
+                    // the stand-still and behaviour tasks are not overridden.
                     if (!pursuitStarted
                         && !suspectFound)
                     {
-                        if (!suspect.IsInAnyVehicle(false))
+                        if (!suspect.IsInAnyVehicle(false)
+                            && suspect.Tasks.CurrentTaskStatus == TaskStatus.None)
                         {
                             suspect.Tasks.Wander();
                         }
@@ -600,15 +602,8 @@ namespace WestCoastCallouts.Callouts
                 }
             });
 
-            suspectBlip =
-                suspect.AttachBlip();
-
-            suspectBlip.Color =
-                System.Drawing.Color
-                    .Red;
-
-            suspectBlip.Name =
-                "Suspect";
+            // The suspect gets his blip only once found (MainLogic), so the search area stays a
+            // search.
         }
         /// <summary>
         /// Every 3 s, a 60 % roll makes the suspect wander; otherwise the suspect stands for 2 s.
@@ -748,7 +743,7 @@ namespace WestCoastCallouts.Callouts
 
         /// <summary>
         /// Runs at most once. Clearing calloutRunning stops MainLogic and every fiber that loops on
-        /// it. The body is left in the world with event blocking lifted.
+        /// it. The body and the suspect are released to the game with event blocking lifted.
         /// </summary>
         private void Cleanup()
         {
@@ -775,18 +770,19 @@ namespace WestCoastCallouts.Callouts
                 if (body != null && body.Exists())
                 {
                     body.BlockPermanentEvents = false;
-
+                    body.Dismiss();
                 }
                 if (suspect != null && suspect.Exists())
                 {
                     suspect.BlockPermanentEvents = false;
 
-                    // An arrested suspect is left as is. Any other suspect is released to wander.
+                    // An arrested suspect keeps his tasks. Any other suspect is released to wander.
                     if (!Functions.IsPedArrested(suspect))
                     {
                         suspect.Tasks.ClearImmediately();
                         suspect.Tasks.Wander();
                     }
+                    suspect.Dismiss();
                 }
                 // Only a pursuit that is still running is force-ended.
                 if (pursuitStarted
