@@ -602,8 +602,15 @@ namespace WestCoastCallouts.Callouts
                 }
             });
 
-            // The suspect gets his blip only once found (MainLogic), so the search area stays a
-            // search.
+            suspectBlip =
+                suspect.AttachBlip();
+
+            suspectBlip.Color =
+                System.Drawing.Color
+                    .Red;
+
+            suspectBlip.Name =
+                "Suspect";
         }
         /// <summary>
         /// Every 3 s, a 60 % roll makes the suspect wander; otherwise the suspect stands for 2 s.
