@@ -54,6 +54,30 @@ namespace WestCoastCallouts.Tests
         }
 
         [Fact]
+        public void SolicitationReleasesADeclinedCarWhenTheNextOneComes()
+        {
+            // She accepts about one car in three, so the callout is started again until she declines.
+            for (int tries = 1; ; tries++)
+            {
+                Assert.True(tries <= 12, "She never declined a car");
+                using (Scene scene = new Scene())
+                {
+                    scene.Accept("Solicitation");
+                    int car = scene.Find("", e => e is Vehicle v && v.Driver != null);
+                    int driver = Occupants(car)[0];
+                    scene.WaitFor("~y~Client vehicle stopped near the girl.", 20);
+                    if (scene.WaitForAny(5, "~y~Girl declined. Waiting for another car.", "~g~Girl accepted the ride.") != "~y~Girl declined. Waiting for another car.") continue;
+                    scene.Mark();
+                    scene.WaitFor("SpawnClientVehicle done", 10);
+                    Assert.False(Sim.Get(() => Sim.Find(car).IsPersistent || Sim.Find(driver).IsPersistent));
+                    scene.Run("press End");
+                    scene.WaitForEnd("Solicitation", 5);
+                    return;
+                }
+            }
+        }
+
+        [Fact]
         public void StolenBankMoneyVehicleEndsWhenTheDriverDies()
         {
             using (Scene scene = new Scene())
@@ -108,6 +132,33 @@ namespace WestCoastCallouts.Tests
         }
 
         [Fact]
+        public void StoreRobberyVehicleEscapeLeavesThePlayersCar()
+        {
+            // The talk outcome is rolled among four, so the callout is started again until the
+            // robber goes for a vehicle.
+            for (int tries = 1; ; tries++)
+            {
+                Assert.True(tries <= 25, "No vehicle escape rolled");
+                using (Scene scene = new Scene())
+                {
+                    scene.Accept("Store Robbery");
+                    int patrolCar = scene.Find("POLICE");
+                    scene.Run("enter " + patrolCar, "goto route", "exit");
+                    scene.WaitFor("~y~Stop the robbery.", 5);
+                    scene.Run("press X");
+                    string outcome = scene.WaitForAny(15, "~g~Robber is surrendering.", "~r~Robber is engaging officers!", "~r~Robber is fleeing on foot!",
+                        "~r~Robber is trying to escape in a vehicle!", "~r~No vehicle available. Robber fleeing on foot.");
+                    if (!outcome.Contains("vehicle")) continue;
+                    Assert.Equal("~r~No vehicle available. Robber fleeing on foot.", outcome);
+                    scene.Run("press End");
+                    scene.WaitForEnd("Store Robbery", 5);
+                    Assert.True(Sim.Get(() => Sim.Find(patrolCar).IsPersistent));
+                    return;
+                }
+            }
+        }
+
+        [Fact]
         public void StructureFireEndsOnceTheLastVictimReachesTheAmbulanceAfterTheFireIsOut()
         {
             using (Scene scene = new Scene())
@@ -129,6 +180,8 @@ namespace WestCoastCallouts.Tests
                 scene.WaitFor($"~g~Victim Rescued!~s~ ({victims.Length}/{victims.Length})", 60);
                 scene.WaitFor("~g~Scene Secure:~s~ Fire is out and all victims are safe.", 5);
                 scene.WaitForEnd("Structure Fire", 5);
+                // The fire trucks, police cars, ambulance and their crews are released.
+                Assert.False(Sim.Get(() => Sim.AllEntities.Any(e => e != Sim.Player.Character && e.DistanceTo(centre) < 150f && e.IsPersistent)));
             }
         }
 
@@ -186,6 +239,22 @@ namespace WestCoastCallouts.Tests
                 scene.Run("kill " + suspect);
                 scene.WaitFor("~b~Suspicious Person~s~ concluded.", 5);
                 scene.WaitForEnd("Suspicious Person", 5);
+            }
+        }
+
+        [Fact]
+        public void SuspiciousPersonEndsWhenTheSuspectIsArrestedWithoutAPursuit()
+        {
+            using (Scene scene = new Scene())
+            {
+                scene.Accept("Suspicious Person");
+                int suspect = PedAt(scene, Scene.RouteTarget());
+                scene.Run("goto route");
+                scene.WaitFor("~b~Officer: ~s~", 5);
+                scene.Run("arrest " + suspect);
+                scene.WaitFor("~b~Suspicious Person~s~ concluded.", 5);
+                scene.WaitForEnd("Suspicious Person", 5);
+                Assert.False(scene.Printed("Pursuit started"));
             }
         }
     }

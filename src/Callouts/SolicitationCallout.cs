@@ -476,7 +476,8 @@ namespace WestCoastCallouts.Callouts
             carApproaching = false;
             carStopped = true;
             currentState = SceneState.CarStopped;
-            try { clientDriver.Tasks.ClearImmediately(); } catch { }
+            // Clear, not ClearImmediately, which would pull the driver out of the car.
+            try { clientDriver.Tasks.Clear(); } catch { }
             try { clientVehicle.IsEngineOn = false; } catch { }
             Game.DisplayNotification("~y~Client vehicle stopped near the girl.");
 
@@ -502,6 +503,13 @@ namespace WestCoastCallouts.Callouts
                     if (hookerInCar)
                     {
                         RemoveFailZone();
+                    }
+                    else
+                    {
+                        // She is not in the car, so it cannot leave with her and nothing else
+                        // would end the scene.
+                        End();
+                        return;
                     }
 
                     Game.DisplayNotification("~b~Girl entered the car.");
@@ -532,7 +540,7 @@ namespace WestCoastCallouts.Callouts
 
                     try
                     {
-                        clientDriver.Tasks.ClearImmediately();
+                        clientDriver.Tasks.Clear();
                         clientDriver.Tasks.CruiseWithVehicle(clientVehicle, 22f, VehicleDrivingFlags.Normal);
                     }
                     catch (Exception e)

@@ -374,8 +374,10 @@ if (
                     return;
                 }
 
+                // A wrecked truck ends it only before the pursuit; once the pursuit runs, the
+                // suspects flee on foot and the pursuit's end ends the callout.
                 if (
-                    suspectCar.IsDead ||
+                    (suspectCar.IsDead && !pursuitStarted) ||
                     driver.IsDead
                 )
                 {
@@ -467,10 +469,14 @@ Game.DisplayNotification(
 }
 
                 // Before the pursuit starts, a stalled truck under 1 unit of speed is told to
-                // cruise again so it keeps moving. This is reissued on every frame it stays slow.
+                // cruise again so it keeps moving, only while the driver has no cruise task
+                // starting or running, so a truck at rest is not held there by a task restarted
+                // every frame.
                 if (
                     !pursuitStarted &&
-                    suspectCar.Speed < 1f
+                    suspectCar.Speed < 1f &&
+                    driver.Tasks.CurrentTaskStatus != TaskStatus.InProgress &&
+                    driver.Tasks.CurrentTaskStatus != TaskStatus.Preparing
                 )
                 {
                     driver.Tasks.CruiseWithVehicle(

@@ -510,10 +510,13 @@ if (!PluginConfig.RollChance(PluginConfig.StolenPoliceVehicleChance))
                 }
 
                 // Before the pursuit starts, a stalled car under 1 unit of speed is told to cruise
-                // again. This is reissued on every frame it stays slow.
+                // again, only while the driver has no cruise task starting or running, so a car at
+                // rest is not held there by a task restarted every frame.
                 if (
                     !pursuitStarted &&
-                    suspectCar.Speed < 1f
+                    suspectCar.Speed < 1f &&
+                    driver.Tasks.CurrentTaskStatus != TaskStatus.InProgress &&
+                    driver.Tasks.CurrentTaskStatus != TaskStatus.Preparing
                 )
                 {
                     driver.Tasks.CruiseWithVehicle(

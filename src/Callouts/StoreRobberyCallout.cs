@@ -321,7 +321,7 @@ namespace WestCoastCallouts.Callouts
                 GameFiber.StartNew(delegate
                 {
                     GameFiber.Wait(5000);
-                    End();
+                    if (calloutRunning) End();
                 });
             }
             else if (outcome == 1)
@@ -364,7 +364,7 @@ namespace WestCoastCallouts.Callouts
                 GameFiber.StartNew(delegate
                 {
                     GameFiber.Wait(4000);
-                    End();
+                    if (calloutRunning) End();
                 });
             }
             else if (rng.Next(0, 100) < 50)
@@ -389,13 +389,14 @@ namespace WestCoastCallouts.Callouts
             Entity[] nearby = World.GetEntities(robber.Position, 60f,
                 GetEntitiesFlags.ConsiderAllPeds | GetEntitiesFlags.ConsiderAllVehicles | GetEntitiesFlags.ConsiderAllObjects);
             Vehicle vehicle = null;
+            Vehicle playerVehicle = Game.LocalPlayer.Character.LastVehicle;
             
             foreach (Entity ent in nearby)
             {
                 Vehicle veh = ent as Vehicle;
-                // The first intact, driverless vehicle in the game's returned order is taken. Peds
-                // and objects in the result are skipped by the cast.
-                if (veh != null && veh.Exists() && !veh.IsDead && veh.Driver == null)
+                // The first intact, driverless vehicle in the game's returned order is taken, but
+                // never the player's own car. Peds and objects in the result are skipped by the cast.
+                if (veh != null && veh.Exists() && !veh.IsDead && veh.Driver == null && veh != playerVehicle)
                 {
                     vehicle = veh;
                     break;

@@ -508,7 +508,7 @@ namespace WestCoastCallouts.Callouts
             dModel.LoadAndWait();
             Ped driver = new Ped(dModel, pos, head) { IsPersistent = true, BlockPermanentEvents = true };
             // If the driver fails to spawn, the vehicle is still returned. ReleaseEmergencyUnits
-            // skips driverless units, so such a vehicle stays parked.
+            // skips driverless units, so such a vehicle stays parked until End dismisses it.
             if (!driver.Exists()) return new SpawnedUnit { Vehicle = veh, Driver = null };
 
             driver.WarpIntoVehicle(veh, -1);
@@ -709,7 +709,12 @@ namespace WestCoastCallouts.Callouts
 
             // Units are released before the blips and fires are cleared. With the debug key,
             // ForceDeleteEverything has already deleted the vehicles, so release skips them.
+            // Every spawned vehicle and driver, driverless units too, is then dismissed.
             ReleaseEmergencyUnits();
+            foreach (Vehicle v in _spawnedVehicles)
+                if (v.Exists()) v.Dismiss();
+            foreach (Ped d in _emergencyDrivers)
+                if (d.Exists()) d.Dismiss();
 
             if (_sceneBlip.Exists()) _sceneBlip.Delete();
 

@@ -113,6 +113,7 @@ namespace WestCoastCallouts.Callouts
         private Vehicle _trailer;
         private Ped _driver;
         private Blip _truckBlip;
+        private LHandle _pursuit;
 
         private bool _accepted = false;
         private bool _cleanupStarted = false;
@@ -512,16 +513,16 @@ namespace WestCoastCallouts.Callouts
                 }
             }
 
-            LHandle pursuit = Functions.CreatePursuit();
-            Functions.AddPedToPursuit(pursuit, _driver);
-            Functions.SetPursuitIsActiveForPlayer(pursuit, true);
+            _pursuit = Functions.CreatePursuit();
+            Functions.AddPedToPursuit(_pursuit, _driver);
+            Functions.SetPursuitIsActiveForPlayer(_pursuit, true);
 
             SpeakDispatcher("Pursuit initiated.");
         }
 
         /// <summary>
-        /// Any of the three checks ends the call: the driver is gone, arrested or dead. Otherwise
-        /// the pursuit keeps running.
+        /// Any of the four checks ends the call: the driver is gone, arrested or dead, or the
+        /// pursuit is over (he escaped). Otherwise the pursuit keeps running.
         /// </summary>
         private void HandlePursuitStage()
         {
@@ -538,6 +539,12 @@ namespace WestCoastCallouts.Callouts
             }
 
             if (_driver.IsDead)
+            {
+                FinishNormally();
+                return;
+            }
+
+            if (!Functions.IsPursuitStillRunning(_pursuit))
             {
                 FinishNormally();
                 return;

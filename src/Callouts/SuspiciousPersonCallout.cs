@@ -190,9 +190,9 @@ namespace WestCoastCallouts.Callouts
                     }
                 }
 
-                // A deleted, despawned or killed suspect ends the callout. This must run before
-                // any use of suspect below, which would otherwise touch an invalid entity.
-                if (suspect == null || !suspect.Exists() || suspect.IsDead)
+                // A deleted, despawned, killed or arrested suspect ends the callout. This must run
+                // before any use of suspect below, which would otherwise touch an invalid entity.
+                if (suspect == null || !suspect.Exists() || suspect.IsDead || Functions.IsPedArrested(suspect))
                 {
                     End();
                     return;
@@ -392,6 +392,7 @@ namespace WestCoastCallouts.Callouts
                     Game.IsKeyDownRightNow(PluginConfig.PursuitKey);
 
                 bool controllerHeld =
+                    PluginConfig.EnableControllerBindings &&
                     Game.IsControlPressed(0, PluginConfig.PursuitController);
 
                 if (keyboardHeld || controllerHeld)

@@ -142,6 +142,8 @@ namespace Rage
 
         public Vehicle CurrentVehicle => _vehicle != null && _vehicle.IsValid() ? _vehicle : null;
 
+        public Vehicle LastVehicle { get; private set; }
+
         public int SeatIndex => _seat;
 
         public override Vector3 Position
@@ -197,6 +199,7 @@ namespace Rage
             if (vehicle.Occupants.TryGetValue(seat, out Ped occupant)) occupant.SetSeat(null, 0);
             vehicle.Occupants[seat] = this;
             _vehicle = vehicle;
+            LastVehicle = vehicle;
             _seat = seat;
             base.Speed = 0f;
         }
