@@ -175,5 +175,20 @@ namespace WestCoastCallouts.Tests
                 scene.WaitForEnd("Custom Pursuit", 5);
             }
         }
+
+        [Fact]
+        public void CustomPursuitEndsWhenItsSuspectsAreArrested()
+        {
+            using (Scene scene = new Scene())
+            {
+                scene.Accept("Custom Pursuit");
+                // Driver and passengers alike, so the pursuit ends with the driver alive in cuffs.
+                int[] suspects = Sim.Get(() => Sim.AllEntities.OfType<Ped>()
+                    .Where(p => p.CurrentVehicle != null && p.CurrentVehicle.Model.Name == "BUFFALO").Select(p => p.Id).ToArray());
+                scene.Run(suspects.Select(id => "arrest " + id).ToArray());
+                scene.WaitFor("[notification] ~g~Code 4.~w~ Pursuit concluded.", 5);
+                scene.WaitForEnd("Custom Pursuit", 5);
+            }
+        }
     }
 }

@@ -198,8 +198,8 @@ namespace WestCoastCallouts.Callouts
                 // Checks for the driver are skipped until the pursuit handle exists.
                 if (!pursuitCreated) continue;
 
-                // In both states the loop stops only when the driver is gone or dead. Leaving the
-                // loop always leads to EndPursuit.
+                // While the pursuit runs the loop stops only when the driver is gone or dead; once
+                // it has ended, also when he is arrested. Leaving the loop always leads to EndPursuit.
                 if (Functions.IsPursuitStillRunning(pursuit))
                 {
                     if (suspectDriver == null || !suspectDriver.Exists())
@@ -219,7 +219,7 @@ namespace WestCoastCallouts.Callouts
                         break;
                     }
 
-                    if (suspectDriver.IsDead)
+                    if (suspectDriver.IsDead || Functions.IsPedArrested(suspectDriver))
                     {
                         break;
                     }
