@@ -273,6 +273,10 @@ namespace WestCoastCallouts.Callouts
             {
                 GameFiber.Yield();
 
+                // Another fiber, such as the standoff loop, may have ended the callout meanwhile.
+                if (!calloutRunning)
+                    return;
+
                 if (PluginConfig.EnableDebugEndKey)
                 {
                     if (Game.IsKeyDownRightNow(PluginConfig.DebugEndKey) ||
@@ -768,9 +772,10 @@ namespace WestCoastCallouts.Callouts
                     }
 
                     PlayClerkAftermath();
-                    // End runs about 2 seconds after the surrender starts. The suspect survives it
-                    // only because of the preserve flag.
-                    End();
+                    // End runs about 2 seconds after the surrender starts, unless the callout has
+                    // already ended. The suspect survives it only because of the preserve flag.
+                    if (calloutRunning)
+                        End();
                 });
 
                 return;
@@ -897,7 +902,7 @@ namespace WestCoastCallouts.Callouts
                 {
                     GameFiber.Yield();
 
-                    if (suspect == null || !suspect.Exists())
+                    if (!calloutRunning || suspect == null || !suspect.Exists())
                         return;
 
                     // If the player's pursuit has already ended, the suspect stops and gets out.
@@ -1129,7 +1134,9 @@ namespace WestCoastCallouts.Callouts
                     if (suspect.IsDead)
                     {
                         hostageScenario = false;
-                        End();
+                        // The main loop may already have ended the callout for the same death.
+                        if (calloutRunning)
+                            End();
                         return;
                     }
 
