@@ -280,11 +280,13 @@ namespace WestCoastCallouts.Callouts
                 driver.Tasks.Wander();
 
                 // End runs on a separate fiber after 8 seconds, so the wander task can play out
-                // first and this sequence fiber finishes now.
+                // first and this sequence fiber finishes now. It is skipped if the callout has
+                // already ended meanwhile.
                 GameFiber.StartNew(() =>
                 {
                     GameFiber.Wait(8000);
-                    End();
+                    if (calloutRunning)
+                        End();
                 });
             }
         }
