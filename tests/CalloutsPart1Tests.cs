@@ -123,6 +123,34 @@ namespace WestCoastCallouts.Tests
         }
 
         [Fact]
+        public void CivilianAssistanceHeldTalkButtonCountsAsOnePress()
+        {
+            for (int tries = 1; ; tries++)
+            {
+                Assert.True(tries <= 20, "Only out-of-gas calls rolled");
+                using (Scene scene = new Scene("[Debug]\nEnableControllerBindings=true\n"))
+                {
+                    scene.Accept("CivilianAssistance");
+                    if (scene.Printed("Civilian Out of Gas")) continue;
+                    int civilian = scene.Find("", e => e is Ped p && p != Game.LocalPlayer.Character && p.CurrentVehicle == null);
+                    scene.Run("enter " + scene.Find("POLICE"), "wait 1500", "goto " + civilian, "wait 200");
+                    // The talk button is held down through the talk, the answer and past the next prompt.
+                    scene.Run("control Reload 18000");
+                    scene.WaitFor("Tell me what is going on.", 5);
+                    scene.WaitFor("to accept, or", 15);
+                    scene.Run("press Y");
+                    scene.WaitFor("[notification] Drive the civilian home.", 8);
+                    scene.Run("wait 2000");
+                    Assert.False(scene.Printed("Come with me."));
+                    // Released and pressed again, it is a new press.
+                    scene.Run("wait 4000", "control Reload");
+                    scene.WaitFor("Come with me.", 5);
+                    return;
+                }
+            }
+        }
+
+        [Fact]
         public void CoastalCalloutEndsWhenAScenePedDies()
         {
             using (Scene scene = new Scene())

@@ -1264,10 +1264,11 @@ namespace WestCoastCallouts.Callouts
                     {
                         // Group 2 is the frontend control group. Any exception from the controller
                         // lookup is swallowed, so keyboard input keeps working.
-                        if (Game.IsControlPressed(2, PluginConfig.TalkController) && !_talkWasDown)
+                        if (Game.IsControlPressed(2, PluginConfig.TalkController))
                         {
+                            bool justPressed = !_talkWasDown;
                             _talkWasDown = true;
-                            return true;
+                            return justPressed;
                         }
                     }
                     catch
@@ -1297,10 +1298,11 @@ namespace WestCoastCallouts.Callouts
                 {
                     try
                     {
-                        if (Game.IsControlPressed(2, PluginConfig.NegotiateController) && !_acceptWasDown)
+                        if (Game.IsControlPressed(2, PluginConfig.NegotiateController))
                         {
+                            bool justPressed = !_acceptWasDown;
                             _acceptWasDown = true;
-                            return true;
+                            return justPressed;
                         }
                     }
                     catch
@@ -1330,10 +1332,11 @@ namespace WestCoastCallouts.Callouts
                 {
                     try
                     {
-                        if (Game.IsControlPressed(2, PluginConfig.SearchController) && !_rejectWasDown)
+                        if (Game.IsControlPressed(2, PluginConfig.SearchController))
                         {
+                            bool justPressed = !_rejectWasDown;
                             _rejectWasDown = true;
-                            return true;
+                            return justPressed;
                         }
                     }
                     catch
@@ -1363,10 +1366,11 @@ namespace WestCoastCallouts.Callouts
                 {
                     try
                     {
-                        if (Game.IsControlPressed(2, PluginConfig.DebugEndController) && !_endWasDown)
+                        if (Game.IsControlPressed(2, PluginConfig.DebugEndController))
                         {
+                            bool justPressed = !_endWasDown;
                             _endWasDown = true;
-                            return true;
+                            return justPressed;
                         }
                     }
                     catch
