@@ -100,8 +100,17 @@ namespace WestCoastCallouts.Tests
                     return;
                 }
                 int box = scene.Find("prop_cs_cardbox_01");
+                bool onlyBox = Sim.Get(() => Sim.AllEntities.Count(e => e.Model.Name == "prop_cs_cardbox_01")) == 1;
                 scene.Run("goto route", "wait 200", "goto " + box, "wait 200", "press E");
                 scene.WaitFor("[notification] ~g~Evidence secured. +5 secs earned!", 5);
+                if (onlyBox)
+                {
+                    // One box was rolled: with it collected the search is over and the callout closes by itself.
+                    scene.WaitFor("[notification] ~g~Recovered 1 evidence item(s).", 5);
+                    scene.WaitForEnd("Cargo Ship Research", 5);
+                    Assert.False(scene.Printed("Callout closed by officer."));
+                    return;
+                }
                 scene.Run("wait 500", "press End");
                 scene.WaitFor("[notification] ~g~Recovered 1 evidence item(s).", 5);
                 scene.WaitFor("[notification] ~b~Callout closed by officer.", 5);

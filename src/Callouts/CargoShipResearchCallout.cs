@@ -298,6 +298,13 @@ namespace WestCoastCallouts.Callouts
 
                     UpdateTimerUi();
                     CheckEvidenceCollection();
+
+                    // Once every box is collected there is nothing left to search.
+                    if (_collectedCount >= _spawnedCount)
+                    {
+                        EndCallout(manualEnd: false);
+                        return;
+                    }
                 }
 
                 GameFiber.Yield();
@@ -348,9 +355,9 @@ namespace WestCoastCallouts.Callouts
                 if (item.Collected || item.Object == null || !item.Object.Exists())
                     continue;
 
-                // Distance is measured to the stored spawn point, not the object's current
-                // position, which can differ after it is placed on the ground.
-                float d = playerPos.DistanceTo(item.SpawnPoint.Position);
+                // Distance is measured to the object's current position, not the stored spawn
+                // point, since the two can differ after it is placed on the ground.
+                float d = playerPos.DistanceTo(item.Object.Position);
                 if (d > 1.6f)
                     continue;
 
