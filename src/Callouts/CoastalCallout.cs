@@ -52,6 +52,9 @@ namespace WestCoastCallouts.Callouts
         private bool _passengerHostileNotified;
         private bool _stillInsideNotified;
         private bool _evidenceKeyNotified;
+        private bool _driverFightOrdered;
+        private bool _driverDriveOrdered;
+        private bool _passengerFightOrdered;
         private uint _spawnTime;
         private uint _dialogueTimer;
         private uint _endTimer;
@@ -524,18 +527,25 @@ namespace WestCoastCallouts.Callouts
                 Game.DisplayNotification("~b~Maintain pursuit. Suspects may surrender if boxed in.");
             }
 
-            // Each tick re-issues a fight or drive task depending on distance. The driver attacks
-            // within 85 and heads for the escape point beyond it.
+            // A fight or drive task is issued when the order changes, not every tick, so it is
+            // not restarted. The driver attacks within 85 and heads for the escape point beyond it.
             if (!_stolenSurrenderStarted)
             {
                 if (driverInVehicle)
                 {
                     if (dist < 85f)
                     {
-                        _scenePed.Tasks.FightAgainst(Game.LocalPlayer.Character);
+                        if (!_driverFightOrdered)
+                        {
+                            _driverFightOrdered = true;
+                            _driverDriveOrdered = false;
+                            _scenePed.Tasks.FightAgainst(Game.LocalPlayer.Character);
+                        }
                     }
-                    else
+                    else if (!_driverDriveOrdered)
                     {
+                        _driverDriveOrdered = true;
+                        _driverFightOrdered = false;
                         _scenePed.Tasks.DriveToPosition(escapePoint, 30f, VehicleDrivingFlags.Emergency);
                     }
                 }
@@ -547,14 +557,18 @@ namespace WestCoastCallouts.Callouts
                         {
                             _driverOnFootNotified = true;
                             Game.DisplayNotification("~r~Driver is on foot. Arrest or neutralize the suspect.");
+                            _scenePed.Tasks.FightAgainst(Game.LocalPlayer.Character);
                         }
-                        _scenePed.Tasks.FightAgainst(Game.LocalPlayer.Character);
                     }
                 }
 
                 if (passengerInVehicle)
                 {
-                    _secondaryPed.Tasks.FightAgainst(Game.LocalPlayer.Character);
+                    if (!_passengerFightOrdered)
+                    {
+                        _passengerFightOrdered = true;
+                        _secondaryPed.Tasks.FightAgainst(Game.LocalPlayer.Character);
+                    }
                     if (dist < 120f && !_passengerHostileNotified)
                     {
                         // Shown once, the first tick the passenger is aboard and the player is
