@@ -100,8 +100,17 @@ namespace WestCoastCallouts.Tests
                     return;
                 }
                 int box = scene.Find("prop_cs_cardbox_01");
+                bool onlyBox = Sim.Get(() => Sim.AllEntities.Count(e => e.Model.Name == "prop_cs_cardbox_01")) == 1;
                 scene.Run("goto route", "wait 200", "goto " + box, "wait 200", "press E");
                 scene.WaitFor("[notification] ~g~Evidence secured. +5 secs earned!", 5);
+                if (onlyBox)
+                {
+                    // One box was rolled: with it collected the search is over and the callout closes by itself.
+                    scene.WaitFor("[notification] ~g~Recovered 1 evidence item(s).", 5);
+                    scene.WaitForEnd("Cargo Ship Research", 5);
+                    Assert.False(scene.Printed("Callout closed by officer."));
+                    return;
+                }
                 scene.Run("wait 500", "press End");
                 scene.WaitFor("[notification] ~g~Recovered 1 evidence item(s).", 5);
                 scene.WaitFor("[notification] ~b~Callout closed by officer.", 5);
@@ -119,6 +128,34 @@ namespace WestCoastCallouts.Tests
                 scene.Run("kill " + civilian);
                 scene.WaitFor("[notification] ~g~Civilian Assistance:~s~ Callout concluded.", 5);
                 scene.WaitForEnd("CivilianAssistance", 5);
+            }
+        }
+
+        [Fact]
+        public void CivilianAssistanceHeldTalkButtonCountsAsOnePress()
+        {
+            for (int tries = 1; ; tries++)
+            {
+                Assert.True(tries <= 20, "Only out-of-gas calls rolled");
+                using (Scene scene = new Scene("[Debug]\nEnableControllerBindings=true\n"))
+                {
+                    scene.Accept("CivilianAssistance");
+                    if (scene.Printed("Civilian Out of Gas")) continue;
+                    int civilian = scene.Find("", e => e is Ped p && p != Game.LocalPlayer.Character && p.CurrentVehicle == null);
+                    scene.Run("enter " + scene.Find("POLICE"), "wait 1500", "goto " + civilian, "wait 200");
+                    // The talk button is held down through the talk, the answer and past the next prompt.
+                    scene.Run("control Reload 18000");
+                    scene.WaitFor("Tell me what is going on.", 5);
+                    scene.WaitFor("to accept, or", 15);
+                    scene.Run("press Y");
+                    scene.WaitFor("[notification] Drive the civilian home.", 8);
+                    scene.Run("wait 2000");
+                    Assert.False(scene.Printed("Come with me."));
+                    // Released and pressed again, it is a new press.
+                    scene.Run("wait 4000", "control Reload");
+                    scene.WaitFor("Come with me.", 5);
+                    return;
+                }
             }
         }
 
@@ -171,6 +208,21 @@ namespace WestCoastCallouts.Tests
                 scene.Accept("Custom Pursuit");
                 int driver = Sim.Get(() => Sim.AllEntities.OfType<Vehicle>().First(v => v.Model.Name == "BUFFALO").Driver.Id);
                 scene.Run("kill " + driver);
+                scene.WaitFor("[notification] ~g~Code 4.~w~ Pursuit concluded.", 5);
+                scene.WaitForEnd("Custom Pursuit", 5);
+            }
+        }
+
+        [Fact]
+        public void CustomPursuitEndsWhenItsSuspectsAreArrested()
+        {
+            using (Scene scene = new Scene())
+            {
+                scene.Accept("Custom Pursuit");
+                // Driver and passengers alike, so the pursuit ends with the driver alive in cuffs.
+                int[] suspects = Sim.Get(() => Sim.AllEntities.OfType<Ped>()
+                    .Where(p => p.CurrentVehicle != null && p.CurrentVehicle.Model.Name == "BUFFALO").Select(p => p.Id).ToArray());
+                scene.Run(suspects.Select(id => "arrest " + id).ToArray());
                 scene.WaitFor("[notification] ~g~Code 4.~w~ Pursuit concluded.", 5);
                 scene.WaitForEnd("Custom Pursuit", 5);
             }
