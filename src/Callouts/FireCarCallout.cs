@@ -226,7 +226,7 @@ namespace WestCoastCallouts.Callouts
                         "~r~Explosionsgefahr: ~w~" + remaining + "s"), 1000);
                 }
 
-                if (IsValid(burningCar))
+                if (IsValid(burningCar) && !fireResolved)
                 {
                     // Re-applied every tick so the car stays burning for the whole countdown until
                     // ResolveFire clears the flag.
