@@ -544,11 +544,11 @@ namespace WestCoastCallouts.Callouts
 
                 // The delayed End runs on its own fiber, so MainLogic keeps looping until End
                 // clears calloutRunning. If every gang member dies or despawns in those 6 seconds,
-                // End can also be reached from the loop first.
+                // End can also be reached from the loop first, and the delayed call is skipped.
                 GameFiber.StartNew(() =>
                 {
                     GameFiber.Wait(6000);
-                    End();
+                    if (calloutRunning) End();
                 });
             }
             else
