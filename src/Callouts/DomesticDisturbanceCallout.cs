@@ -30,6 +30,7 @@ namespace WestCoastCallouts.Callouts
         private bool suspectArrested = false;
 
         private bool pursuitStarted = false;
+        private bool fleeStarted = false;
         private volatile bool endRequested = false;
         private bool isEnding = false;
 
@@ -696,16 +697,16 @@ namespace WestCoastCallouts.Callouts
                     // The questioning fiber starts at most once, because playerTalked is set
                     // before it starts.
                     if (Game.IsKeyDown(PluginConfig.TalkKey) ||
-                        Game.IsControlJustPressed(0, PluginConfig.TalkController))
+                        (PluginConfig.EnableControllerBindings && Game.IsControlJustPressed(0, PluginConfig.TalkController)))
                     {
                         playerTalked = true;
                         GameFiber.StartNew(StartDialogue);
                     }
                 }
 
-                // A pursuit can be started by key only in the flee outcome.
+                // A pursuit can be started by key only once the flee outcome has run.
                 if (sceneStarted &&
-                    scenarioType == 4 &&
+                    fleeStarted &&
                     !pursuitStarted &&
                     IsPursuitPressed())
                 {
@@ -909,6 +910,7 @@ namespace WestCoastCallouts.Callouts
                     400f,
                     -1
                 );
+                fleeStarted = true;
             }
             else if (scenarioType == 5)
             {
