@@ -347,6 +347,7 @@ namespace WestCoastCallouts.Callouts
             GameFiber.StartNew(delegate
             {
                 GameFiber.Sleep(10000); // 10 seconds to let ground units move in and player observe
+                if (state == PursuitState.Ended) return;
                 state = PursuitState.ReturningToBase;
                 returnBlip = new Blip(heliSpawn);
                 returnBlip.Color = Color.Yellow;
