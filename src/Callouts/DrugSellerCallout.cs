@@ -411,7 +411,7 @@ namespace WestCoastCallouts.Callouts
         {
             Log("SpawnClientVehicle start");
 
-            Vector3 spawnPos = GetOffsetSpawnPosition(currentScene.SellerPos, 80f, 140f);
+            Vector3 spawnPos = World.GetNextPositionOnStreet(GetOffsetSpawnPosition(currentScene.SellerPos, 80f, 140f));
 
             buyerVehicle = new Vehicle(clientVehicles[rng.Next(clientVehicles.Length)], spawnPos, currentScene.VehicleHeading);
             buyerVehicle.IsPersistent = true;
