@@ -597,9 +597,8 @@ namespace WestCoastCallouts.Callouts
                 Log("Player entered search zone. Waiting for E.");
             }
 
-            // Holding E is sampled every frame, and this state switches to CameraActive on the
-            // same frame, so one press can also reach the verification check in HandleCamera
-            // shortly after.
+            // Holding E is sampled every frame. The verification check in HandleCamera reads only
+            // a fresh press, so the press that opens the camera does not also verify.
             bool pressed =
                 Game.IsKeyDownRightNow(PluginConfig.SearchKey) ||
                 (PluginConfig.EnableControllerBindings &&
@@ -689,13 +688,13 @@ namespace WestCoastCallouts.Callouts
                 start + (heliCamera.Direction * 1200.0f);
 
             Vehicle[] vehicles = World.GetAllVehicles();
+            Vehicle nearest = null;
 
-            // The first vehicle that passes both tests is returned, in the order
-            // World.GetAllVehicles gives them, not the nearest one, so two vehicles close to the
-            // ray may be picked either way.
+            // Of the vehicles that pass both tests, the one nearest the camera is returned. The
+            // helicopter itself is skipped, as the camera sits just above it.
             foreach (Vehicle veh in vehicles)
             {
-                if (!veh.Exists())
+                if (!veh.Exists() || veh == heli)
                     continue;
 
                 if (veh.DistanceTo(start) > 200.0f)
@@ -710,11 +709,11 @@ namespace WestCoastCallouts.Callouts
                         end,
                         3.5f);
 
-                if (nearLine)
-                    return veh;
+                if (nearLine && (nearest == null || veh.DistanceTo(start) < nearest.DistanceTo(start)))
+                    nearest = veh;
             }
 
-            return null;
+            return nearest;
         }
         
         private
@@ -763,9 +762,9 @@ namespace WestCoastCallouts.Callouts
                 return;
 
             bool verifyPressed =
-                Game.IsKeyDownRightNow(PluginConfig.SearchKey) ||
+                Game.IsKeyDown(PluginConfig.SearchKey) ||
                 (PluginConfig.EnableControllerBindings &&
-                 Game.IsControlPressed(0, PluginConfig.SearchController));
+                 Game.IsControlJustPressed(0, PluginConfig.SearchController));
 
             if (!verifyPressed)
                 return;
@@ -1239,6 +1238,12 @@ namespace WestCoastCallouts.Callouts
 
             // Delete all cameras to ensure gameplay control returns
             Rage.Camera.DeleteAllCameras();
+
+            // A camera still open at the end froze the helicopter and hid the cursor; undo both.
+            if (heliFrozenByCamera && heli != null && heli.Exists())
+                heli.IsPositionFrozen = false;
+            if (mouseLookInitialized)
+                Cursor.Show();
             
             if (suspectVehicle != null)
             {
