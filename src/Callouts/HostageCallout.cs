@@ -275,10 +275,10 @@ namespace WestCoastCallouts.Callouts
                 }
 
                 // A dead victim turns the suspect on the player unless he is fleeing. The task is
-                // cleared and reissued on every tick while this holds.
+                // cleared and issued once, as the state then stays Hostile.
                 if (victim.IsDead)
                 {
-                    if (suspect.Exists() && !suspect.IsDead && currentState != HostageState.Pursuit)
+                    if (suspect.Exists() && !suspect.IsDead && currentState != HostageState.Pursuit && currentState != HostageState.Hostile)
                     {
                         suspect.Tasks.ClearImmediately();
                         suspect.Tasks.FightAgainst(Game.LocalPlayer.Character);
@@ -286,8 +286,8 @@ namespace WestCoastCallouts.Callouts
                     }
                 }
 
-                // Also fires after the self-kill and kill-both outcomes, so End may run again from
-                // their delayed fibers. Cleanup's guard absorbs the repeat call.
+                // Also fires after the self-kill and kill-both outcomes, so their delayed fibers
+                // find the callout ended and do not call End again.
                 if (suspect.IsDead)
                 {
                     End();
@@ -464,7 +464,7 @@ namespace WestCoastCallouts.Callouts
             GameFiber.StartNew(() =>
             {
                 GameFiber.Wait(5000);
-                End();
+                if (calloutRunning) End();
             });
         }
 
@@ -492,7 +492,7 @@ namespace WestCoastCallouts.Callouts
             GameFiber.StartNew(() =>
             {
                 GameFiber.Wait(4000);
-                End();
+                if (calloutRunning) End();
             });
         }
 
@@ -572,7 +572,7 @@ namespace WestCoastCallouts.Callouts
             {
                 GameFiber.Wait(4000);
 
-                if (suspect != null && suspect.Exists() && !suspect.IsDead)
+                if (calloutRunning && suspect != null && suspect.Exists() && !suspect.IsDead)
                 {
                     // Set before the arrest. Cleanup then leaves the arrested suspect's tasks
                     // alone instead of making him wander.
@@ -583,7 +583,7 @@ namespace WestCoastCallouts.Callouts
                 // This leaves about 19 s in total after surrender for the player to handle the
                 // arrest before the callout closes.
                 GameFiber.Wait(15000);
-                End();
+                if (calloutRunning) End();
             });
         }
 
@@ -631,8 +631,8 @@ namespace WestCoastCallouts.Callouts
                 {
                     suspect.BlockPermanentEvents = false;
 
-                    // Never dismiss or delete the suspect here.
-                    if (!suspectHandedToPolice)
+                    // Never dismiss or delete the suspect here, and leave an arrested one alone.
+                    if (!suspectHandedToPolice && !Functions.IsPedArrested(suspect))
                     {
                         suspect.Tasks.ClearImmediately();
                         suspect.Tasks.Wander();
