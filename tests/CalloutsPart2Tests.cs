@@ -91,6 +91,8 @@ namespace WestCoastCallouts.Tests
                 scene.WaitFor("[notification] ~b~Fire Car~s~ concluded.", 45);
                 scene.WaitForEnd("Fire Car", 5);
                 Assert.False(Sim.Get(() => ((Vehicle)Sim.Find(car)).IsDead));
+                // The car the crew put out does not catch fire again before the End.
+                Assert.False(Sim.Get(() => ((Vehicle)Sim.Find(car)).IsOnFire));
             }
         }
 
@@ -160,7 +162,10 @@ namespace WestCoastCallouts.Tests
                 scene.WaitFor("[notification] ~y~Press Q to activate camera.", 5);
                 scene.Run("press E", "wait 200");
                 Assert.False(scene.Printed("Camera controls"));
+                // One press opens the camera, the next verifies.
                 scene.Run("press Q");
+                scene.WaitFor("Camera controls", 5);
+                scene.Run("wait 500", "press Q");
                 scene.WaitFor("[notification] ~g~Dispatch: Confirmed. Air Unit has identified the target vehicle.", 5);
                 scene.WaitFor("[notification] ~b~Units are on scene.", 15);
                 scene.Run("press Capital");
@@ -168,6 +173,30 @@ namespace WestCoastCallouts.Tests
                 scene.Run("goto 442.89 -1018.79 28.41");
                 scene.WaitFor("[notification] ~g~Callout ended.", 5);
                 scene.WaitForEnd("Helicopter Vehicle Verification", 5);
+            }
+        }
+
+        [Fact]
+        public void HelicopterVehicleVerificationCameraChecksOncePerPressTheNearestVehicleButTheHeli()
+        {
+            using (Scene scene = new Scene())
+            {
+                scene.Accept("Helicopter Vehicle Verification");
+                scene.Run("enter " + scene.Find("POLMAV"));
+                scene.WaitFor("[notification] ~b~Search area marked.", 5);
+                // 50 m back from the SUV along the heli's heading, 1 m under it: the camera, 5 m
+                // above the heli, looks 4 m over the SUV and sees no vehicle.
+                scene.Run("goto 948.04 -1828.97 29.37");
+                scene.WaitFor("[notification] ~y~Press E to activate camera.", 5);
+                scene.Run("press E");
+                scene.WaitFor("Camera controls", 5);
+                scene.Run("wait 500", "press E 1000", "wait 1300");
+                // Neither the press that opened the camera nor the held key checks again.
+                Assert.Equal(1, scene.Lines.Count(l => l.Contains("[notification] ~y~Dispatch: No vehicle detected.")));
+                // Lowered 1.6 to 4.8 m, the camera's line runs through the SUV and just over the heli.
+                scene.Run("press F 40", "wait 300", "press E");
+                scene.WaitFor("[notification] ~g~Dispatch: Confirmed. Air Unit has identified the target vehicle.", 5);
+                Assert.False(scene.Printed("[notification] ~r~Dispatch: Negative."));
             }
         }
 
@@ -189,6 +218,56 @@ namespace WestCoastCallouts.Tests
                 scene.WaitFor("[notification] ~b~Hostage~s~ concluded.", 5);
                 scene.WaitForEnd("Hostage", 5);
             }
+        }
+
+        /// <summary>
+        /// The outcome is rolled, so scenes are run until the flee outcome and one of the self-kill,
+        /// kill-both or surrender outcomes have been seen.
+        /// </summary>
+        [Fact]
+        public void HostageOutcomesEndOnceAndLeaveAnArrestedSuspectAlone()
+        {
+            bool fled = false, endedEarly = false;
+            for (int attempt = 0; attempt < 16 && !(fled && endedEarly); attempt++)
+            {
+                using (Scene scene = new Scene())
+                {
+                    scene.Accept("Hostage");
+                    int suspect = OnFoot(scene, "a_m_m_business_01");
+                    scene.Run("goto route");
+                    scene.WaitFor("[notification] ~y~Hostage scene located.", 5);
+                    scene.Run("press X");
+                    string outcome = scene.WaitForAny(15, "is firing!", "taken his own life.", "killed the hostage and himself.", "is running!", "is surrendering.");
+                    Ped ped = Sim.Get(() => (Ped)Sim.Find(suspect));
+                    if (outcome == "is running!")
+                    {
+                        // The arrest ends the pursuit and the callout; the arrested suspect keeps his state.
+                        fled = true;
+                        scene.Run("arrest " + suspect);
+                        scene.WaitForEnd("Hostage", 5);
+                        Assert.True(Sim.Get(() => ped.IsCuffed));
+                        Assert.NotEqual("wander", Sim.Get(() => ped.CurrentTask));
+                    }
+                    else if (outcome == "is surrendering." && !endedEarly)
+                    {
+                        // Ended before the delayed arrest: the fiber leaves the suspect alone.
+                        endedEarly = true;
+                        scene.Run("press End");
+                        scene.WaitForEnd("Hostage", 5);
+                        scene.Run("wait 5500");
+                        Assert.False(Sim.Get(() => ped.IsCuffed));
+                    }
+                    else if (outcome != "is firing!" && !endedEarly)
+                    {
+                        // The dead suspect ends the callout at once; the delayed End adds nothing.
+                        endedEarly = true;
+                        scene.WaitForEnd("Hostage", 5);
+                        scene.Run("wait 6000");
+                        Assert.Equal(1, scene.Lines.Count(l => l.Contains("[notification] ~b~Hostage~s~ concluded.")));
+                    }
+                }
+            }
+            Assert.True(fled && endedEarly);
         }
     }
 }
