@@ -472,7 +472,7 @@ namespace WestCoastCallouts.Callouts
                 SafeStartFiber("DelayedEnd", delegate
                 {
                     GameFiber.Sleep(3000);
-                    End();
+                    if (calloutRunning) End();
                 });
             }
             catch (Exception ex)
