@@ -252,7 +252,8 @@ namespace WestCoastCallouts.Tests
                     {
                         // Ended before the delayed arrest: the fiber leaves the suspect alone.
                         endedEarly = true;
-                        scene.Run("press End");
+                        // The surrender waits half a second on the loop's fiber, so the key is held longer.
+                        scene.Run("press End 1000");
                         scene.WaitForEnd("Hostage", 5);
                         scene.Run("wait 5500");
                         Assert.False(Sim.Get(() => ped.IsCuffed));
