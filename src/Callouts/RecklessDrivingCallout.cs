@@ -122,7 +122,7 @@ namespace WestCoastCallouts.Callouts
         private bool IsPursuitKeyPressed()
         {
             return Game.IsKeyDownRightNow(PluginConfig.PursuitKey) ||
-                   (PluginConfig.EnableControllerBindings && Game.IsControlPressed(0, PluginConfig.PursuitController));
+                   Game.IsControlPressed(0, PluginConfig.PursuitController);
         }
 
         /// <summary>
