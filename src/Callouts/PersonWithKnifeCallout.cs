@@ -297,7 +297,6 @@ namespace WestCoastCallouts.Callouts
                         if (Game.IsKeyDownRightNow(
                                 PluginConfig.CalmKey) ||
 
-                            PluginConfig.EnableControllerBindings &&
                             Game.IsControlPressed(
                                 0,
                                 PluginConfig.CalmController))
@@ -312,7 +311,6 @@ namespace WestCoastCallouts.Callouts
                         if (Game.IsKeyDownRightNow(
                                 PluginConfig.SurrenderKey) ||
 
-                            PluginConfig.EnableControllerBindings &&
                             Game.IsControlPressed(
                                 0,
                                 PluginConfig.SurrenderController))

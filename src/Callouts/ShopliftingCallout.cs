@@ -238,7 +238,7 @@ namespace WestCoastCallouts.Callouts
                 if (sceneStarted && !resolved && distance < 10f)
                 {
                     if (Game.IsKeyDownRightNow(PluginConfig.TalkKey) ||
-                        (PluginConfig.EnableControllerBindings && Game.IsControlPressed(0, PluginConfig.TalkController)))
+                        Game.IsControlPressed(0, PluginConfig.TalkController))
                     {
                         resolved = true;
                         // The branch waits on this fiber for several seconds, so the loop,
@@ -246,7 +246,7 @@ namespace WestCoastCallouts.Callouts
                         StartTalkBranch();
                     }
                     else if (Game.IsKeyDownRightNow(PluginConfig.NegotiateKey) ||
-                             (PluginConfig.EnableControllerBindings && Game.IsControlPressed(0, PluginConfig.NegotiateController)))
+                             Game.IsControlPressed(0, PluginConfig.NegotiateController))
                     {
                         resolved = true;
                         StartOrderBranch();
@@ -386,7 +386,7 @@ namespace WestCoastCallouts.Callouts
             }
 
             if (Game.IsKeyDownRightNow(PluginConfig.PursuitKey) ||
-                (PluginConfig.EnableControllerBindings && Game.IsControlPressed(0, PluginConfig.PursuitController)))
+                Game.IsControlPressed(0, PluginConfig.PursuitController))
             {
                 StartPursuit();
             }
