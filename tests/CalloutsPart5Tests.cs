@@ -228,33 +228,21 @@ namespace WestCoastCallouts.Tests
         }
 
         [Fact]
-        public void SuspiciousPersonEndsWhenTheSuspectDies()
+        public void SuspiciousPersonEndsWhenTheSuspectDiesOrIsArrested()
         {
-            using (Scene scene = new Scene())
+            foreach (string deed in new[] { "kill ", "arrest " })
             {
-                scene.Accept("Suspicious Person");
-                int suspect = PedAt(scene, Scene.RouteTarget());
-                scene.Run("goto route");
-                scene.WaitFor("~b~Officer: ~s~", 5);
-                scene.Run("kill " + suspect);
-                scene.WaitFor("~b~Suspicious Person~s~ concluded.", 5);
-                scene.WaitForEnd("Suspicious Person", 5);
-            }
-        }
-
-        [Fact]
-        public void SuspiciousPersonEndsWhenTheSuspectIsArrestedWithoutAPursuit()
-        {
-            using (Scene scene = new Scene())
-            {
-                scene.Accept("Suspicious Person");
-                int suspect = PedAt(scene, Scene.RouteTarget());
-                scene.Run("goto route");
-                scene.WaitFor("~b~Officer: ~s~", 5);
-                scene.Run("arrest " + suspect);
-                scene.WaitFor("~b~Suspicious Person~s~ concluded.", 5);
-                scene.WaitForEnd("Suspicious Person", 5);
-                Assert.False(scene.Printed("Pursuit started"));
+                using (Scene scene = new Scene())
+                {
+                    scene.Accept("Suspicious Person");
+                    int suspect = PedAt(scene, Scene.RouteTarget());
+                    scene.Run("goto route");
+                    scene.WaitFor("~b~Officer: ~s~", 5);
+                    scene.Run(deed + suspect);
+                    scene.WaitFor("~b~Suspicious Person~s~ concluded.", 5);
+                    scene.WaitForEnd("Suspicious Person", 5);
+                    Assert.False(scene.Printed("Pursuit started"));
+                }
             }
         }
     }
