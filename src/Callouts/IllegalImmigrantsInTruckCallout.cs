@@ -366,11 +366,12 @@ namespace WestCoastCallouts.Callouts
                     return;
                 }
 
-                // After arrival and until the search, this prompt is shown again on every frame
-                // while the stopped truck stays still.
+                // After arrival and until the search, within the 12 units where the key works,
+                // this prompt is shown again on every frame while the stopped truck stays still.
                 if (
                     playerArrived &&
                     !searchedTruck &&
+                    distance < 12f &&
                     truckStopped &&
                     suspectTruck.Speed < 0.5f
                 )
