@@ -1134,9 +1134,8 @@ namespace WestCoastCallouts.Callouts
                     if (suspect.IsDead)
                     {
                         hostageScenario = false;
-                        // The main loop may already have ended the callout for the same death.
-                        if (calloutRunning)
-                            End();
+                        // The main loop ends the callout for the same death, with the neutralized
+                        // message.
                         return;
                     }
 
