@@ -389,7 +389,7 @@ namespace WestCoastCallouts.Callouts
             if (_searchStarted)
                 _endTime = _endTime.AddSeconds(5);
 
-            Game.DisplayNotification("~g~Evidence secured. +5 secs earned!");
+            Game.DisplayNotification(UiText.EvidenceCollected);
             Functions.PlayScannerAudioUsingPosition(UiText.ScannedEvidence, _calloutPos);
         }
 
