@@ -457,7 +457,7 @@ namespace WestCoastCallouts.Callouts
                 {
                     // Random.Next's upper bound is exclusive, so speeds are whole numbers from 8
                     // to 14.
-                    float approachSpeed = (float)rng.Next(8, 15);
+                    float approachSpeed = rng.Next(8, 15);
                     buyerDriver.Tasks.DriveToPosition(currentScene.SellerPos, approachSpeed, VehicleDrivingFlags.Normal);
                         Log("Buyer driver started drive.");
                     }
