@@ -753,10 +753,9 @@ namespace WestCoastCallouts.Callouts
                     return;
                 }
 
-                var sw = Environment.TickCount;
                 // The seller gets 10000 ms to board. The loop also exits early if the callout ends
                 // or either entity disappears, and both cases count as not boarded.
-                var timeout = sw + 10000;
+                var timeout = Environment.TickCount + 10000;
                 while (calloutRunning && seller != null && seller.Exists() && buyerVehicle != null && buyerVehicle.Exists())
                 {
                     GameFiber.Yield();
