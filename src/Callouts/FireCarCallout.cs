@@ -283,11 +283,9 @@ namespace WestCoastCallouts.Callouts
                     if (!calloutRunning || !IsValid(fireTruck) || !IsValid(fireTruckDriver) || !IsValid(burningCar))
                         return;
 
-                    Vector3 drivePosition = scenePosition;
-
                     fireTruckDriver.Tasks.DriveToPosition(
                         fireTruck,
-                        drivePosition,
+                        scenePosition,
                         14.0f,
                         VehicleDrivingFlags.YieldToCrossingPedestrians |
                         VehicleDrivingFlags.DriveAroundVehicles |
