@@ -724,13 +724,13 @@ namespace WestCoastCallouts.Callouts
             float threshold)
         {
             Vector3 line = lineEnd - lineStart;
-            Vector3 point_dir = point - lineStart;
+            Vector3 pointDir = point - lineStart;
 
             // Projects the point onto the segment: t is 0 at lineStart and 1 at lineEnd. With a
             // 1200 m line and a vehicle 300 m along it, t is 0.25. If start and end coincide the
             // divisor is zero.
             float t =
-                Vector3.Dot(point_dir, line) /
+                Vector3.Dot(pointDir, line) /
                 Vector3.Dot(line, line);
 
             // Clamping keeps the closest point on the segment, so vehicles behind the camera or
