@@ -64,7 +64,7 @@ namespace WestCoastCallouts.Callouts
         /// The first item is the English line and the second is the German one. Both are handed to
         /// LocalizationManager.T, which picks one.
         /// </summary>
-        private (string Player, string Enhanced)[] playerLines = new (string, string)[]
+        private (string Player, string German)[] playerLines = new (string, string)[]
         {
             ("Police! Drop the gun and step away from the victim!", "Polizei! Waffe fallen lassen und vom Opfer weg!"),
             ("Put the weapon down. This is over.", "Waffe runter. Das ist vorbei."),
@@ -72,7 +72,7 @@ namespace WestCoastCallouts.Callouts
             ("Keep calm and don't make this worse.", "Bleiben Sie ruhig und verschlimmern Sie es nicht.")
         };
 
-        private (string Suspect, string Enhanced)[] suspectLines = new (string, string)[]
+        private (string Suspect, string German)[] suspectLines = new (string, string)[]
         {
             ("Back off! I swear I will kill everyone here!", "Zurück! Ich schwöre, ich töte hier jeden!"),
             ("Don't come any closer!", "Kommen Sie nicht näher!"),
@@ -80,7 +80,7 @@ namespace WestCoastCallouts.Callouts
             ("I am not going back to prison!", "Ich gehe nicht zurück ins Gefängnis!")
         };
 
-        private (string Victim, string Enhanced)[] victimLines = new (string, string)[]
+        private (string Victim, string German)[] victimLines = new (string, string)[]
         {
             ("Please help me!", "Bitte helfen Sie mir!"),
             ("Do not let him shoot!", "Lassen Sie ihn nicht schießen!"),
@@ -366,7 +366,7 @@ namespace WestCoastCallouts.Callouts
 
             var playerLine = playerLines[rng.Next(playerLines.Length)];
             Game.DisplaySubtitle(
-                "~b~Officer:~s~ " + LocalizationManager.T(playerLine.Player, playerLine.Enhanced),
+                "~b~Officer:~s~ " + LocalizationManager.T(playerLine.Player, playerLine.German),
                 4000
             );
 
@@ -374,7 +374,7 @@ namespace WestCoastCallouts.Callouts
 
             var victimLine = victimLines[rng.Next(victimLines.Length)];
             Game.DisplaySubtitle(
-                "~o~Victim:~s~ " + LocalizationManager.T(victimLine.Victim, victimLine.Enhanced),
+                "~o~Victim:~s~ " + LocalizationManager.T(victimLine.Victim, victimLine.German),
                 4000
             );
 
@@ -382,7 +382,7 @@ namespace WestCoastCallouts.Callouts
 
             var suspectLine = suspectLines[rng.Next(suspectLines.Length)];
             Game.DisplaySubtitle(
-                "~r~Suspect:~s~ " + LocalizationManager.T(suspectLine.Suspect, suspectLine.Enhanced),
+                "~r~Suspect:~s~ " + LocalizationManager.T(suspectLine.Suspect, suspectLine.German),
                 4500
             );
 
