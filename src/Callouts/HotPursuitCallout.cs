@@ -92,9 +92,9 @@ namespace WestCoastCallouts.Callouts
                 )
             );
 
-            string label = carModels[rng.Next(carModels.Length)];
+            string carModel = carModels[rng.Next(carModels.Length)];
 
-            suspectCar = new Vehicle(label, spawnPoint, spawnHeading)
+            suspectCar = new Vehicle(carModel, spawnPoint, spawnHeading)
             {
                 IsPersistent = true,
                 CanBeDamaged = true,
