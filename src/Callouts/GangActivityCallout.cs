@@ -519,9 +519,9 @@ namespace WestCoastCallouts.Callouts
 
             // The roll is 0 to 99, so values below 85 give an 85 percent chance that the gang
             // disperses.
-            int compliantChance = rng.Next(0, 100);
+            int roll = rng.Next(0, 100);
 
-            if (compliantChance < 85)
+            if (roll < 85)
             {
                 currentState = GangState.Compliant;
 
