@@ -59,7 +59,7 @@ namespace WestCoastCallouts.Callouts
         /// Set once the route to the body has been turned on, so the route is enabled only once per
         /// callout and not every frame.
         /// </summary>
-        private bool bodyRouteRemoved;
+        private bool bodyRouteStarted;
 
         private Vector3 suspectSearchCenter;
 
@@ -354,7 +354,7 @@ namespace WestCoastCallouts.Callouts
                     Game.LocalPlayer.Character
                         .DistanceTo(bodyPos);
 
-                if (!bodyRouteRemoved)
+                if (!bodyRouteStarted)
                 {
                     if (
                         bodyBlip != null
@@ -365,7 +365,7 @@ namespace WestCoastCallouts.Callouts
                             System.Drawing.Color.DarkRed
                         );
 
-                        bodyRouteRemoved = true;
+                        bodyRouteStarted = true;
                     }
                 }
                 // Arrival at the body drops the route and starts the tip timer.
