@@ -154,13 +154,13 @@ namespace WestCoastCallouts.Callouts
             float heading = referencePed.Heading;
 
             // Arguments are (forward, right): -5.5 forward puts this spot behind the officer, and
-            // -5.5 right puts the next one to the officer's left, whatever the variable names say.
-            Vector3 leftSide = GetOffsetPosition(officerPosition, heading, -distanceFromOfficer, 0f);
-            Vector3 rightSide = GetOffsetPosition(officerPosition, heading, 0f, -distanceFromOfficer);
-            Vector3 frontSide = GetOffsetPosition(officerPosition, heading, 0f, distanceFromOfficer);
-            Vector3 rearSide = GetOffsetPosition(officerPosition, heading, distanceFromOfficer, 0f);
+            // -5.5 right puts the next one to the officer's left.
+            Vector3 rearSide = GetOffsetPosition(officerPosition, heading, -distanceFromOfficer, 0f);
+            Vector3 leftSide = GetOffsetPosition(officerPosition, heading, 0f, -distanceFromOfficer);
+            Vector3 rightSide = GetOffsetPosition(officerPosition, heading, 0f, distanceFromOfficer);
+            Vector3 frontSide = GetOffsetPosition(officerPosition, heading, distanceFromOfficer, 0f);
 
-            Vector3[] preferredPositions = new[] { leftSide, rightSide, frontSide, rearSide };
+            Vector3[] preferredPositions = new[] { rearSide, leftSide, rightSide, frontSide };
 
             foreach (Vector3 candidate in preferredPositions)
             {
