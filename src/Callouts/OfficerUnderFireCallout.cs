@@ -40,10 +40,10 @@ namespace WestCoastCallouts.Callouts
             if (!PluginConfig.OfficerUnderFireEnabled) return false;
             if (!PluginConfig.RollChance(PluginConfig.OfficerUnderFireChance)) return false;
 
-            var player = Game.LocalPlayer.Character.Position;
+            var playerPos = Game.LocalPlayer.Character.Position;
             // The scene lands on the street node nearest a random point within 500 units of the
             // player, so its real distance can differ from that radius.
-            scenePosition = World.GetNextPositionOnStreet(player.Around(500f));
+            scenePosition = World.GetNextPositionOnStreet(playerPos.Around(500f));
 
             ShowCalloutAreaBlipBeforeAccepting(scenePosition, 30f);
             AddMinimumDistanceCheck(20f, scenePosition);
