@@ -229,10 +229,10 @@ namespace WestCoastCallouts.Callouts
                     {
                         if (driver != null && driver.Exists() && !driver.IsDead && driver.IsInAnyVehicle(false))
                         {
-                            Vehicle carv = driver.CurrentVehicle;
-                            if (carv != null && carv.Exists() && carv.Speed < 10f)
+                            Vehicle car = driver.CurrentVehicle;
+                            if (car != null && car.Exists() && car.Speed < 10f)
                             {
-                                driver.Tasks.CruiseWithVehicle(carv, rng.Next(100, 130),
+                                driver.Tasks.CruiseWithVehicle(car, rng.Next(100, 130),
                                     VehicleDrivingFlags.FollowTraffic | VehicleDrivingFlags.YieldToCrossingPedestrians | VehicleDrivingFlags.DriveAroundVehicles
                                         | VehicleDrivingFlags.DriveAroundPeds | VehicleDrivingFlags.DriveAroundObjects | VehicleDrivingFlags.RespectIntersections);
                             }
