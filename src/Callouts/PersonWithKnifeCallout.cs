@@ -137,11 +137,9 @@ namespace WestCoastCallouts.Callouts
 
         private void SpawnScene()
         {
-            Vector3 spawn = scenePosition;
-
             suspect = new Ped(
                 suspectModels[rng.Next(suspectModels.Length)],
-                spawn,
+                scenePosition,
                 rng.Next(0, 360));
 
             suspect.IsPersistent = true;
