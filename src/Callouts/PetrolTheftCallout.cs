@@ -82,7 +82,7 @@ namespace WestCoastCallouts.Callouts
             }
         }
 
-        private readonly string[] stationModels = new string[]
+        private readonly string[] carModels = new string[]
         {
             "ASEA", "BLISTA", "ASTEROPE", "FUGITIVE", "PRAIRIE",
             "BUFFALO", "RUMPO", "BISON"
@@ -209,7 +209,7 @@ namespace WestCoastCallouts.Callouts
             shopkeeperBlip.Name = "Shopkeeper";
             shopkeeperBlip.EnableRoute(Color.Green);
 
-            string carModel = stationModels[rng.Next(stationModels.Length)];
+            string carModel = carModels[rng.Next(carModels.Length)];
             Vector3 carSpawn = GetSuspectCarSpawnPosition(currentScene.ShopkeeperPos);
             // Random.Next(0, 360) returns 0 to 359, used as a heading in degrees.
             float carHeading = rng.Next(0, 360);
