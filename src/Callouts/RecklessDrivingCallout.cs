@@ -81,7 +81,7 @@ namespace WestCoastCallouts.Callouts
 
             suspectDriver.Tasks.CruiseWithVehicle(
                 suspectVehicle,
-                (float)rng.Next(60, 85),
+                rng.Next(60, 85),
                 VehicleDrivingFlags.FollowTraffic |
                 VehicleDrivingFlags.YieldToCrossingPedestrians |
                 VehicleDrivingFlags.DriveAroundVehicles |
