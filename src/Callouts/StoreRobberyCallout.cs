@@ -420,8 +420,8 @@ namespace WestCoastCallouts.Callouts
 
             robber.Tasks.ClearImmediately();
             // The robber first walks 10 units ahead of where he faces, before heading to the car.
-            Vector3 forwardDir = robber.Position + (robber.ForwardVector * 10f);
-            robber.Tasks.GoStraightToPosition(forwardDir, 2f, currentScene.ShopkeeperHeading, 1.5f, -1);
+            Vector3 forwardPoint = robber.Position + (robber.ForwardVector * 10f);
+            robber.Tasks.GoStraightToPosition(forwardPoint, 2f, currentScene.ShopkeeperHeading, 1.5f, -1);
 
             // Runs on its own fiber so MainLogic keeps polling for the pursuit key while the
             // robber walks to the car.
