@@ -610,14 +610,14 @@ namespace WestCoastCallouts.Callouts
         {
             // Counts every fire within 50m, not only script fires, so fires that spread naturally
             // also keep the scene from ending.
-            int num =
+            int fireCount =
                 NativeFunction.Natives.GetNumberOfFiresInRange<int>(
                     _scenePosition.X,
                     _scenePosition.Y,
                     _scenePosition.Z,
                     50f);
 
-            return num > 0;
+            return fireCount > 0;
         }
 
         private Vehicle SpawnVehicle(string model, Vector3 pos, float head)
