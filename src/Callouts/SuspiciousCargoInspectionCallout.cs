@@ -312,11 +312,11 @@ namespace WestCoastCallouts.Callouts
             if (!EntityExistsSafe(_driver) || !EntityExistsSafe(_truck))
                 return;
 
-            float driverDistance = Game.LocalPlayer.Character.DistanceTo(_truck);
+            float distanceToTruck = Game.LocalPlayer.Character.DistanceTo(_truck);
 
             // Moving out of range clears the prompt flag, so the help text is shown again on
             // return.
-            if (driverDistance > 8.0f)
+            if (distanceToTruck > 8.0f)
             {
                 _talkPromptShown = false;
                 return;
