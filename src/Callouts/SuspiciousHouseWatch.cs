@@ -915,8 +915,7 @@ namespace WestCoastCallouts.Callouts
             if (!model.IsLoaded)
                 return null;
 
-            Ped p = new Ped(model, pos, 0f);
-            return p;
+            return new Ped(model, pos, 0f);
         }
 
         /// <summary>
