@@ -16,7 +16,7 @@ namespace WestCoastCallouts.Callouts
         private bool _calloutEnded;
         private bool _playerIntervened;
         private bool _fightWarningUsed;
-        private bool _warningPromptShown;
+        private bool _talkPromptShown;
         private bool _fightPromptShown;
         private bool _pursuitStarted;
         private bool _cleanupRequested;
@@ -804,10 +804,10 @@ private void SceneFiber()
         /// </summary>
         private void ShowTalkPromptOnce()
         {
-            if (_warningPromptShown)
+            if (_talkPromptShown)
                 return;
 
-            _warningPromptShown = true;
+            _talkPromptShown = true;
             Game.DisplayHelp(LocalizationManager.T(
                 $"Press ~y~{PluginConfig.TalkKey}~s~ to speak with the driver and passenger.",
                 $"Drücken Sie ~y~{PluginConfig.TalkKey}~s~ um mit Fahrer und Fahrgast zu sprechen."));
