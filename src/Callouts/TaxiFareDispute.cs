@@ -20,7 +20,7 @@ namespace WestCoastCallouts.Callouts
         private bool _fightPromptShown;
         private bool _pursuitStarted;
         private bool _cleanupRequested;
-        private bool _driverPaysBranch;
+        private bool _passengerPaysBranch;
         private bool _gunBranch;
         private bool _hasPursuitHandle;
         private bool _sceneStarted;
@@ -508,9 +508,9 @@ private void SceneFiber()
 		
 		    // There is a 50/50 roll between payment and a fight. The result is stored for the rest
 		    // of the callout.
-		    _driverPaysBranch = PluginConfig.RollChance(50);
+		    _passengerPaysBranch = PluginConfig.RollChance(50);
 		
-		    if (_driverPaysBranch)
+		    if (_passengerPaysBranch)
 		        ResolvePaymentBranch();
 		    else
 		        ResolveFightBranch();
