@@ -6,7 +6,6 @@ using LSPD_First_Response.Mod.API;
 using LSPD_First_Response.Mod.Callouts;
 using Rage;
 using WestCoastCallouts;
-using WestCoastCallouts;
 
 namespace WestCoastCallouts.Callouts
 {
