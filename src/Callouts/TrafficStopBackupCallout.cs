@@ -187,8 +187,8 @@ namespace WestCoastCallouts.Callouts
             // vector is (-1, 0, 0), so the police car spawns 12 units along +X from the suspect
             // car.
             float headingRad = currentScene.SuspectHeading * 0.017453292f;
-            Vector3 rightVector = new Vector3(-(float)Math.Sin(headingRad), (float)Math.Cos(headingRad), 0f);
-            Vector3 copSpawnPos = currentScene.SuspectPos - (rightVector * 12f);
+            Vector3 forwardVector = new Vector3(-(float)Math.Sin(headingRad), (float)Math.Cos(headingRad), 0f);
+            Vector3 copSpawnPos = currentScene.SuspectPos - (forwardVector * 12f);
 
             policeCar = new Vehicle(copModel, copSpawnPos, currentScene.SuspectHeading);
             policeCar.IsPersistent = true;
