@@ -297,23 +297,23 @@ namespace WestCoastCallouts.Callouts
 
         private void SaveCurrentCoords()
         {
-            Vector3 e = Game.LocalPlayer.Character.Position;
-            float h = Game.LocalPlayer.Character.Heading;
+            Vector3 pos = Game.LocalPlayer.Character.Position;
+            float heading = Game.LocalPlayer.Character.Heading;
 
             string officerPos =
-                $"new BackupScene(new Vector3({e.X:F2}f, {e.Y:F2}f, {e.Z:F2}f), {h:F2}f, ";
+                $"new BackupScene(new Vector3({pos.X:F2}f, {pos.Y:F2}f, {pos.Z:F2}f), {heading:F2}f, ";
 
             // The suspect position is always written as X + 8 with the city flag true. Entries
             // with the suspect on the other side, or county entries, need editing by hand.
             string suspectPos =
-                $"new Vector3({(e.X + 8f):F2}f, {e.Y:F2}f, {e.Z:F2}f), {h:F2}f, true),";
+                $"new Vector3({(pos.X + 8f):F2}f, {pos.Y:F2}f, {pos.Z:F2}f), {heading:F2}f, true),";
 
             Game.DisplayNotification(
                 "~b~Coords Saved~s~\n" +
-                "X: " + e.X.ToString("F2") + "\n" +
-                "Y: " + e.Y.ToString("F2") + "\n" +
-                "Z: " + e.Z.ToString("F2") + "\n" +
-                "H: " + h.ToString("F2")
+                "X: " + pos.X.ToString("F2") + "\n" +
+                "Y: " + pos.Y.ToString("F2") + "\n" +
+                "Z: " + pos.Z.ToString("F2") + "\n" +
+                "H: " + heading.ToString("F2")
             );
 
             Game.LogTrivial("[CALLBACK COORD] " + officerPos + suspectPos);
