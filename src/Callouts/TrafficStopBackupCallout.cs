@@ -255,15 +255,15 @@ namespace WestCoastCallouts.Callouts
         {
             // Degrees are converted to radians. With heading 0, forward 1.2 and right -1.6 the
             // result is (X - 1.6, Y - 1.2, Z). Z is always copied unchanged from the origin.
-            float fwd = (heading * (float)Math.PI) / 180f;
+            float headingRad = (heading * (float)Math.PI) / 180f;
 
             float x = origin.X
-                + ((float)Math.Sin(fwd) * forwardDistance)
-                + ((float)Math.Cos(fwd) * rightDistance);
+                + ((float)Math.Sin(headingRad) * forwardDistance)
+                + ((float)Math.Cos(headingRad) * rightDistance);
 
             float y = origin.Y
-                + (-(float)Math.Cos(fwd) * forwardDistance)
-                + ((float)Math.Sin(fwd) * rightDistance);
+                + (-(float)Math.Cos(headingRad) * forwardDistance)
+                + ((float)Math.Sin(headingRad) * rightDistance);
 
             return new Vector3(x, y, origin.Z);
         }
