@@ -567,9 +567,8 @@ namespace WestCoastCallouts.Callouts
             }
 
             // Backdating by one refresh interval makes ShouldRefreshOrders true on the very next
-            // tick, so the driver gets its first route order without waiting 1250 ms. The literal
-            // matches OrderRefreshMs; change both together.
-            lastOrderTime = DateTime.UtcNow.AddMilliseconds(-1250);
+            // tick, so the driver gets its first route order without waiting 1250 ms.
+            lastOrderTime = DateTime.UtcNow.AddMilliseconds(-OrderRefreshMs);
             lastLuxPosition = luxCar.Position;
             luxStuckSince = DateTime.MinValue;
 
