@@ -994,28 +994,28 @@ namespace WestCoastCallouts.Callouts
             End();
         }
 
-        private Ped CreateDriver(string model, Vehicle vehicle)
+        private Ped CreateDriver(string modelName, Vehicle vehicle)
         {
             if (vehicle == null || !vehicle.Exists())
                 return null;
 
-            var amodel = new Model(model);
+            var model = new Model(modelName);
 
-            if (!amodel.IsValid)
+            if (!model.IsValid)
             {
-                Game.LogTrivial("[VIPConvoyEscort] Invalid driver model: " + model);
+                Game.LogTrivial("[VIPConvoyEscort] Invalid driver model: " + modelName);
                 return null;
             }
 
-            amodel.LoadAndWait();
+            model.LoadAndWait();
 
-            if (!amodel.IsLoaded)
+            if (!model.IsLoaded)
             {
-                Game.LogTrivial("[VIPConvoyEscort] Failed to load driver model: " + model);
+                Game.LogTrivial("[VIPConvoyEscort] Failed to load driver model: " + modelName);
                 return null;
             }
 
-            var ped = new Ped(amodel, vehicle.Position, vehicle.Heading);
+            var ped = new Ped(model, vehicle.Position, vehicle.Heading);
 
             // If the ped is not created, the model is returned without a Dismiss call, unlike the
             // other creators.
@@ -1026,7 +1026,7 @@ namespace WestCoastCallouts.Callouts
             ped.IsPersistent = true;
             ped.BlockPermanentEvents = true;
 
-            amodel.Dismiss();
+            model.Dismiss();
 
             return ped;
         }
