@@ -15,8 +15,8 @@ namespace WestCoastCallouts.Callouts
     public class HostageCallout : Callout
     {
         /// <summary>
-        /// Waiting is the start state. In the shown code, only Pursuit is ever read back, to keep a
-        /// fleeing suspect from being turned on the player.
+        /// Waiting is the start state. Only Pursuit and Hostile are ever read back, to keep a
+        /// fleeing or already hostile suspect from being turned on the player again.
         /// </summary>
         private enum HostageState
         {
