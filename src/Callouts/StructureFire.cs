@@ -105,10 +105,6 @@ namespace WestCoastCallouts.Callouts
         private bool _promptShown;
         private bool _rescueInProgress;
         private bool _fireStoppedForGood;
-        /// <summary>
-        /// Set on the first frame with no fire in range. Any burning fire resets it to MinValue, so
-        /// the fire must stay out for 4 seconds before the scene counts as extinguished.
-        /// </summary>
         private bool _waitingForFireToGoOut;
 
         private DateTime _nextSpreadTime = DateTime.MinValue;
@@ -118,6 +114,10 @@ namespace WestCoastCallouts.Callouts
         /// </summary>
         private DateTime _stopSpreadAt = DateTime.MaxValue;
         private DateTime _nextPromptRefresh = DateTime.MinValue;
+        /// <summary>
+        /// Set on the first frame with no fire in range. Any burning fire resets it to MinValue, so
+        /// the fire must stay out for 4 seconds before the scene counts as extinguished.
+        /// </summary>
         private DateTime _fireOutSince = DateTime.MinValue;
         private readonly List<Vehicle> _spawnedVehicles = new List<Vehicle>();
         private readonly List<Ped> _emergencyDrivers = new List<Ped>();
